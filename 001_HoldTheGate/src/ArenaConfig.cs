@@ -1,0 +1,17 @@
+/*
+ * A plain mutable settings object; each new instance starts with these defaults, which callers may
+ * overwrite.
+ */
+using BelreLio.Kit.Core;
+using Newtonsoft.Json.Linq;
+
+namespace HoldTheGate
+{
+    public sealed class ArenaConfig
+    {
+        public double HalfX = 40.0;
+        public double HalfZ = 26.0;
+        public double CitadelHp = 20000.0;
+        public int UnitCapPerSide = 120;
+    }
+}

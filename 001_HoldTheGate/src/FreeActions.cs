@@ -1,0 +1,6 @@
+using BelreLio.Kit.Core;
+using Newtonsoft.Json.Linq;
+
+namespace HoldTheGate
+{
+}

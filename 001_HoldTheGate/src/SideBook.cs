@@ -1,0 +1,5 @@
+using Newtonsoft.Json.Linq;
+
+namespace HoldTheGate
+{
+}

@@ -1,0 +1,7 @@
+using HoldTheGate;
+using BelreLio.Kit.Core;
+using Newtonsoft.Json.Linq;
+
+namespace HoldTheGate
+{
+}
