@@ -1,5 +1,21 @@
-using Newtonsoft.Json.Linq;
+/*
+ * Plain data shared by the arena: citadels, fighters and their stat blocks.
+ */
+using System;
+using BelreLio.Kit.Core;
 
 namespace HoldTheGate
 {
+    public sealed class Citadel
+    {
+        public Side Side;
+        public double X, Z;
+        public double Hp, MaxHp;
+        public double ShieldHp;     // シェアのご褒美。一時的
+        public double ShieldLeft;
+        /// <summary>
+        /// Returns 0 when MaxHp is not positive, so an unset citadel never divides by zero.
+        /// </summary>
+        public double Ratio => MaxHp > 0 ? Hp / MaxHp : 0;
+    }
 }

@@ -1,5 +1,18 @@
-using Newtonsoft.Json.Linq;
+using System;
+using BelreLio.Kit.Core;
 
 namespace HoldTheGate
 {
+    public sealed class FighterStats
+    {
+        public double Hp, Armor, Shield, ShieldRegen;
+        public double Attack, AttackInterval, Range;
+        /// <summary>移動速度（単位/秒）。</summary>
+        public double Speed;
+        public double SkillPower, SkillRadius, SkillCooldown;
+        /// <summary>
+        /// Shallow copy. Every field is a double, so the copy is independent.
+        /// </summary>
+        public FighterStats Clone() => (FighterStats)MemberwiseClone();
+    }
 }

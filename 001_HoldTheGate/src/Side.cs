@@ -1,5 +1,4 @@
-using Newtonsoft.Json.Linq;
-
 namespace HoldTheGate
 {
+    public enum Side { None, Olympus, Hades }
 }

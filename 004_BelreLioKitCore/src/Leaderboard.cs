@@ -38,7 +38,7 @@ namespace BelreLio.Kit.Core
             for (var s = 0; s < 3; s++)
             {
                 // Bots come and go with reconnects and would crowd the daily board.
-                if (s == (int)BoardScope.Today && v.IsBot) continue;
+                if (s == (int)BoardScope.Day && v.IsBot) continue;
                 var b = _boards[s];
                 if (!b.TryGetValue(v.UserId, out var row))
                     b[v.UserId] = row = new Row { Order = _order++ };
@@ -75,7 +75,7 @@ namespace BelreLio.Kit.Core
             var rows = new JArray();
             // Rows are written in creation order. LoadDay hands out new Order values as it reads,
             // so the same tie-break order comes back.
-            foreach (var r in _boards[(int)BoardScope.Today].Values.OrderBy(r => r.Order))
+            foreach (var r in _boards[(int)BoardScope.Day].Values.OrderBy(r => r.Order))
                 rows.Add(new JObject
                 {
                     ["id"] = r.V.UserId, ["u"] = r.V.UniqueId,
@@ -91,7 +91,7 @@ namespace BelreLio.Kit.Core
         // A log from an older day is the previous board, not this one's.
         public void LoadDay(string json, DateTime today)
         {
-            var b = _boards[(int)BoardScope.Today];
+            var b = _boards[(int)BoardScope.Day];
             // The board is cleared before any check. Unparsable text, a missing day, another day's
             // log or a missing rows array all leave an empty daily board.
             b.Clear();
