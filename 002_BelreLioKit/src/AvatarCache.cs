@@ -36,7 +36,7 @@ namespace BelreLio.Kit
         /// </summary>
         readonly Dictionary<string, LinkedListNode<(string id, Texture2D tex)>> _map =
             new Dictionary<string, LinkedListNode<(string, Texture2D)>>();
-        readonly LinkedList<(string, Texture2D)> _lru = new LinkedList<(string, Texture2D)>();
+        readonly LinkedList<(string id, Texture2D tex)> _lru = new LinkedList<(string id, Texture2D tex)>();
         /// <summary>
         /// A key here means a download is in flight for that user; its list holds every callback to
         /// run on completion, the first caller's included.

@@ -326,7 +326,7 @@ namespace BelreLio.Kit
             Refresh();
             // Refresh runs before Open, and Open re-enters the mode logic with _revealed false, so
             // a lost connection brings back the intro rather than an automatic activation.
-            if (s == ConnState.Error || s == ConnState.Reconnecting) Open();
+            if (s == ConnState.BadKey || s == ConnState.Offline) Open();
         }
 
         public void Refresh()
@@ -370,15 +370,15 @@ namespace BelreLio.Kit
             _preview.text = _h.T("ui.connect.preview");
 
             // Status takes a pending error message first, then the room name unless the state is
-            // Reconnecting, Error or Closed, then the plain state text; for example, Connected
+            // Offline, BadKey or Hidden, then the plain state text; for example, Connected
             // with room abc shows ui.connect.connectedAs filled with abc.
             var st = _h.State;
             string who = _h.ConnectedRoom;
             Status.text = KitText.NoUrl(_error != null ? _h.T(_error)
-                : (who.Length > 0 && st != ConnState.Reconnecting && st != ConnState.Error && st != ConnState.Closed) ? _h.T("ui.connect.connectedAs", who) : _h.T("conn." + st));
+                : (who.Length > 0 && st != ConnState.Offline && st != ConnState.BadKey && st != ConnState.Hidden) ? _h.T("ui.connect.connectedAs", who) : _h.T("conn." + st));
             // The bad style marks an error or a failing state, while the ok style needs Connected
             // with no error; other states get neither.
-            Status.EnableInClassList("kit-conn-status--bad", _error != null || st == ConnState.Error || st == ConnState.Reconnecting || st == ConnState.Closed);
+            Status.EnableInClassList("kit-conn-status--bad", _error != null || st == ConnState.BadKey || st == ConnState.Offline || st == ConnState.Hidden);
             Status.EnableInClassList("kit-conn-status--ok", _error == null && st == ConnState.Connected);
         }
     }

@@ -110,11 +110,11 @@ namespace BelreLio.Kit
             // plus the state's name, for example "conn.Connected".
             _status.text = KitText.NoUrl(_h.T(_h.PreviewMode && s == ConnState.Idle ? "conn.Preview" : "conn." + s))
 ;
-            // Connected gets the ok class; Failed, Invalid and Suspended get the bad class; any
+            // Connected gets the ok class; Offline, BadKey and NotOwned get the bad class; any
             // other state gets neither.
             _status.EnableInClassList("kit-conn-status--ok", s == ConnState.Connected);
             _status.EnableInClassList("kit-conn-status--bad",
-                s == ConnState.Failed || s == ConnState.Invalid || s == ConnState.Suspended);
+                s == ConnState.Offline || s == ConnState.BadKey || s == ConnState.NotOwned);
         }
 
         void ShowResult(ConnectResult r)

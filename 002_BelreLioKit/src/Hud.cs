@@ -337,11 +337,11 @@ namespace BelreLio.Kit
         /// <summary><b>Public</b> — a package may write its own toast. The
         /// queue, the priorities and the dwell stay with the HUD.</summary>
         public void Toast(string text, Viewer v, string cls = null, bool urgent = false)
-            => Toast(text, v, cls, urgent ? ToastPriority.Claxon : ToastPriority.Normal);
+            => Toast(text, v, cls, urgent ? ToastPriority.Urgent : ToastPriority.Normal);
 
         /// <summary>
         /// Entry point for all queued or prioritized toasts; the bool overload maps urgent to
-        /// Claxon and anything else to Normal.
+        /// Urgent and anything else to Normal.
         /// </summary>
         public void Toast(string text, Viewer v, string cls, ToastPriority prio)
         {
@@ -362,18 +362,18 @@ namespace BelreLio.Kit
             // Equal priority does not displace a running row.
             if (_live.Count < MaxToasts && !queued) { ShowToast(text, v, cls, prio); return; }
 
-            // Inserts after every entry of equal or higher priority: with [Claxon, Normal, Low]
+            // Inserts after every entry of equal or higher priority: with [Urgent, Normal, Low]
             // waiting, a new Normal lands at index 2.
             int at = 0;
             while (at < _queue.Count && _queue[at].pri >= prio) at++;   // FIFO within a rung
             _queue.Insert(at, (text, v, cls, prio));
             while (_queue.Count > MaxQueued)
             {
-                // Searches every rung below Claxon, weakest first, for its oldest entry, which may
-                // be the one just inserted. With only Claxons waiting, the oldest Claxon at index
+                // Searches every rung below Urgent, weakest first, for its oldest entry, which may
+                // be the one just inserted. With only Urgents waiting, the oldest Urgent at index
                 // 0 goes.
                 int drop = -1;                          // shed the weakest, oldest first
-                for (var p = ToastPriority.Low; p < ToastPriority.Claxon && drop < 0; p++)
+                for (var p = ToastPriority.Low; p < ToastPriority.Urgent && drop < 0; p++)
                     drop = _queue.FindIndex(q => q.pri == p);
                 _queue.RemoveAt(drop >= 0 ? drop : 0);
             }
@@ -405,10 +405,10 @@ namespace BelreLio.Kit
         {
             // Rows are reused: the list grows or trims to match the top entries, then each is
             // refilled in place.
-            var top = _h.Board.Top(BoardScope.CurrentMatch, BoardRows);
+            var top = _h.Board.Top(BoardScope.Match, BoardRows);
             while (_boardRows.childCount < top.Count) _boardRows.Add(BoardRow());
             while (_boardRows.childCount > top.Count) _boardRows.RemoveAt(_boardRows.childCount - 1);
-            for (int i = 0; i < top.Count; i++) FillRow(_boardRows[i], i + 1, top[i].who, top[i].points);
+            for (int i = 0; i < top.Count; i++) FillRow(_boardRows[i], i + 1, top[i].V, top[i].Pts);
 
             // Hidden when there are no scores, even if the setting says visible.
             KitText.Show(Leaderboard, _h.Settings.Get<bool>("hud.leaderboard.visible") && top.Count > 0);
@@ -567,7 +567,7 @@ namespace BelreLio.Kit
             for (int i = 0; i < s.Top.Count; i++)
             {
                 var row = BoardRow();
-                FillRow(row, i + 1, s.Top[i].who, s.Top[i].points);
+                FillRow(row, i + 1, s.Top[i].V, s.Top[i].Pts);
                 rows.Add(row);
             }
             _summaryCard.Add(rows);
@@ -595,14 +595,14 @@ namespace BelreLio.Kit
             // Preview wording replaces the state text except while authorizing or in error;
             // otherwise the key is "conn." plus the state name.
             _statusText.text = KitText.NoUrl(
-                preview && st is not (ConnState.Authorizing or ConnState.Error)
+                preview && st is not (ConnState.Connecting or ConnState.BadKey)
                     ? _h.T("conn.Preview") : _h.T("conn." + st));
             // Green only when truly connected outside preview; the three classes are toggled
             // independently, so preview in Error sets both warn and bad, and a state in none of
             // these lists gets no dot class.
             _statusDot.EnableInClassList("kit-dot--ok",   st == ConnState.Connected && !preview);
-            _statusDot.EnableInClassList("kit-dot--warn", preview || st is ConnState.Idle or ConnState.Reconnecting or ConnState.Stopping);
-            _statusDot.EnableInClassList("kit-dot--bad",  st is ConnState.Error or ConnState.Expired);
+            _statusDot.EnableInClassList("kit-dot--warn", preview || st is ConnState.Idle or ConnState.Offline or ConnState.RateLimited);
+            _statusDot.EnableInClassList("kit-dot--bad",  st is ConnState.BadKey or ConnState.NotOwned);
             ((Label)PreviewBadge[0]).text = _h.T("hud.preview");
             KitText.Show(PreviewBadge, preview);
         }

@@ -529,16 +529,16 @@ namespace BelreLio.Kit
         {
             var state = State;
             // Preview is on when the setting forces it, when there is no key, while awaiting
-            // Connect, or when the client state is Overlay or Revoked.
+            // Connect, or when the client state is Hidden or BadKey.
             bool show = Settings.Get<bool>("useVirtualViewers") ||
                 _key.Length == 0 || _awaitingConnect ||
-                state == ConnState.Overlay || state == ConnState.Revoked;
+                state == ConnState.Hidden || state == ConnState.BadKey;
             // Virtual viewers are created once and kept while preview stays on; the audience size
             // is read only here, which is why a virtualAudience change clears them first.
             if (show && Virtual == null)
                 Virtual = new VirtualViewers(
                     new Rng(virtualSeed != 0 ? virtualSeed : (uint)DateTime.Now.Ticks),
-                    SpendProfile.Colleagues,
+                    SpendProfile.Normal,
                     Settings.Get<int>("virtualAudience"),
                     null);
             if (!show) Virtual = null;
