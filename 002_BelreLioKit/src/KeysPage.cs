@@ -9,6 +9,7 @@
  */
 using System;
 using BelreLio.Kit.Core;
+using UnityEngine.UIElements;
 
 namespace BelreLio.Kit
 {

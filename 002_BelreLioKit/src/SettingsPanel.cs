@@ -358,7 +358,7 @@ namespace BelreLio.Kit
                     f.RegisterValueChangedCallback(e => Set(d.Key, e.newValue));
                     return f;
                 }
-                case SettingKind.Hotkey:
+                case SettingKind.Key:
                 {
                     // Shows the stored key name; clicking starts a capture for this key.
                     var b = new Button { text = s.Get<string>(d.Key) };

@@ -53,6 +53,10 @@ namespace UnityEngine
         {
             for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]);
         }
+        public void SetPixels32(int x, int y, int w, int h, Color32[] colors)
+        {
+            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]);
+        }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, _px, Math.Min(colors.Length, _px.Length)); }
         public void SetPixelData(byte[] data, int mip) { for (int i = 0; i < _px.Length && i * 4 + 3 < data.Length; i++) _px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
         public void Apply() { }
@@ -332,9 +336,11 @@ namespace UnityEngine
         public float bounceIntensity { get; set; } = 1f;
     }
 
+    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
     public class Camera : Behaviour
     {
         static readonly List<Camera> All = new List<Camera>();
+        public CameraType cameraType { get; set; } = CameraType.Game;
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;

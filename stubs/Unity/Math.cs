@@ -414,4 +414,25 @@ namespace UnityEngine
         public static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1 - z * z); return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z); } }
         public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
     }
+
+    public struct Ray
+    {
+        public Vector3 origin; public Vector3 direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float distance) => origin + direction * distance;
+    }
+
+    public struct Plane
+    {
+        public Vector3 normal; public float distance;
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        /// <summary>Distance along the ray to the plane; false when parallel or behind the origin.</summary>
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float a = Vector3.Dot(ray.direction, normal), b = -Vector3.Dot(ray.origin, normal) - distance;
+            if (Mathf.Approximately(a, 0f)) { enter = 0f; return false; }
+            enter = b / a;
+            return enter > 0f;
+        }
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: TextCore font assets and the font engine. Fonts are kept by file;
 // glyph lookup is not available here, so a font face never loads.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.TextCore.Text;
 
 namespace UnityEngine.TextCore
@@ -25,8 +26,14 @@ namespace UnityEngine.TextCore.Text
 
     public enum AtlasPopulationMode { Static, Dynamic, DynamicOS }
 
-    public class FontAsset : ScriptableObject
+    public abstract class TextAsset : ScriptableObject { }
+    public class FontWeightPair { public FontAsset regularTypeface; public FontAsset italicTypeface; }
+    public class Character { public uint unicode; }
+
+    public class FontAsset : TextAsset
     {
+        public Dictionary<uint, Character> characterLookupTable { get; } = new Dictionary<uint, Character>();
+        public FontWeightPair[] fontWeightTable { get; } = new FontWeightPair[10].Select(_ => new FontWeightPair()).ToArray();
         public Font sourceFontFile { get; private set; }
         public FaceInfo faceInfo { get; private set; }
         public List<FontAsset> fallbackFontAssetTable { get; set; }

@@ -162,6 +162,7 @@ namespace UnityEngine.UIElements
         public StyleFontDefinition(FontDefinition v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleFontDefinition(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleFontDefinition(StyleKeyword k) => new StyleFontDefinition(k);
+        public static implicit operator StyleFontDefinition(FontDefinition v) => new StyleFontDefinition(v);
     }
 
     /// <summary>The inline style of an element: every value kept as set.</summary>
@@ -562,6 +563,8 @@ namespace UnityEngine.UIElements
         public bool multiline { get; set; }
         public bool isPasswordField { get; set; }
         public bool isReadOnly { get; set; }
+        public bool isDelayed { get; set; }
+        public TextEdition textEdition { get; } = new TextEdition();
         public string text => value;
         public override void SetValueWithoutNotify(string v)
         {
@@ -569,6 +572,7 @@ namespace UnityEngine.UIElements
             base.SetValueWithoutNotify(maxLength >= 0 && v.Length > maxLength ? v.Substring(0, maxLength) : v);
         }
     }
+    public class TextEdition { public string placeholder { get; set; } }
     public class Toggle : BaseField<bool>
     {
         public Toggle() { }
@@ -606,6 +610,13 @@ namespace UnityEngine.UIElements
             this.choices = choices;
             if (defaultIndex >= 0 && defaultIndex < choices.Count) SetValueWithoutNotify(choices[defaultIndex]);
         }
+        public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null,
+            Func<string, string> formatListItemCallback = null) : this(null, choices, defaultIndex, formatSelectedValueCallback, formatListItemCallback) { }
+        public DropdownField(string label, List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback,
+            Func<string, string> formatListItemCallback) : this(label, choices, defaultIndex)
+        { this.formatSelectedValueCallback = formatSelectedValueCallback; this.formatListItemCallback = formatListItemCallback; }
+        public Func<string, string> formatSelectedValueCallback { get; set; }
+        public Func<string, string> formatListItemCallback { get; set; }
         public int index { get => choices?.IndexOf(value) ?? -1; set => this.value = value >= 0 && value < choices.Count ? choices[value] : null; }
     }
     public class ScrollView : VisualElement
@@ -625,7 +636,7 @@ namespace UnityEngine.UIElements
 
     public class StyleSheet : ScriptableObject { }
     public class ThemeStyleSheet : StyleSheet { }
-    public class PanelTextSettings : TextSettings { }
+    public class PanelTextSettings : TextSettings { public List<UnityEngine.TextCore.Text.TextAsset> emojiFallbackTextAssets { get; set; } = new List<UnityEngine.TextCore.Text.TextAsset>(); }
 
     public class PanelSettings : ScriptableObject
     {
