@@ -33,13 +33,13 @@ namespace BelreLio.Kit
             if (cls != null) foreach (var c in cls.Split(' ')) e.AddToClassList(c);
             return e;
         }
-        public static void Show(VisualElement e, bool on)
+        public static void Show(this VisualElement e, bool on)
         { if (e != null) e.style.display = on ? DisplayStyle.Flex : DisplayStyle.None; }
         /// <summary>
         /// Only this element is checked, not its ancestors. The inline check sees a Show(e, false)
         /// before resolvedStyle has updated.
         /// </summary>
-        public static bool Shown(VisualElement e)
+        public static bool Shown(this VisualElement e)
         { return e != null && e.resolvedStyle.display != DisplayStyle.None
                            && e.style.display != DisplayStyle.None; }
     }

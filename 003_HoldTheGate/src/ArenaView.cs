@@ -565,11 +565,11 @@ namespace HoldTheGate
             var first = 0;
             if (adopted && events != null)
             {
-                // Scans from the end: with Match events at 2 and 7, replay starts at 7; with no
-                // Match event it starts at 0.
+                // Scans from the end: with RoundStarted events at 2 and 7, replay starts at 7; with no
+                // RoundStarted event it starts at 0.
                 for (var i = events.Count - 1; i >= 0; i--)
                 {
-                    if (events[i].Type == ArenaEventType.Match) { first = i; break; }
+                    if (events[i].Type == ArenaEventType.RoundStarted) { first = i; break; }
                 }
             }
             if (events != null)
@@ -581,16 +581,16 @@ namespace HoldTheGate
                     {
                         // Spawn ignores ids already live, so a later Sync that finds the same
                         // fighter only moves it.
-                        case ArenaEventType.Spawn:
+                        case ArenaEventType.Spawned:
                             using (MkSpawn.Auto()) { Spawn(e.Id, e.Side, e.Level, e.Owner, e.X, e.Z); }
                             break;
-                        case ArenaEventType.Kill:
+                        case ArenaEventType.Died:
                             using (MkKill.Auto()) { Kill(e.Id); }
                             break;
-                        // Uncast retires the body the same way as a kill.
-                        case ArenaEventType.Uncast: Kill(e.Id); break;
+                        // Replaced retires the body the same way as a kill.
+                        case ArenaEventType.Replaced: Kill(e.Id); break;
                         // A body already mid-strike keeps its attack.
-                        case ArenaEventType.Damage:
+                        case ArenaEventType.Hit:
                             using (MkOnce.Auto())
                             {
                                 // Zero or negative amounts and bodies without HtgAnim play
@@ -598,21 +598,21 @@ namespace HoldTheGate
                                 if (e.Amount > 0 && _live.TryGetValue(e.Id, out var en) && en.Anim != null && en.Anim.State != "attack") { en.Anim.Once("hit"); }
                             }
                             break;
-                        case ArenaEventType.Harm:
+                        case ArenaEventType.Attack:
                             using (MkOnce.Auto())
                             {
                                 // Bodies without HtgAnim lunge through HtgSway when they have one.
                                 if (_live.TryGetValue(e.Id, out var en)) { if (en.Anim != null) { en.Anim.Once("attack"); } else { en.Sway?.Lunge(); } }
                             }
                             break;
-                        case ArenaEventType.Skill: case ArenaEventType.Shadow:
-                        case ArenaEventType.Bless: case ArenaEventType.Form: case ArenaEventType.Summon:
+                        case ArenaEventType.Skill: case ArenaEventType.SkillWindup:
+                        case ArenaEventType.SkillCancelled: case ArenaEventType.Strike: case ArenaEventType.Healed:
                             using (MkPlay.Auto()) { SkillFx.Play(e, this); }
                             // Only Skill events of kind bolt get a caster tag; the effect plays
                             // for every listed type.
                             if (e.Type == ArenaEventType.Skill && e.Kind == "bolt") { BoltTag(e); }
                             break;
-                        case ArenaEventType.End: Fx.RoundEnded(); break;
+                        case ArenaEventType.RoundEnded: Fx.RoundEnded(); break;
                     }
                 }
             }

@@ -1051,13 +1051,13 @@ namespace HoldTheGate
                     ArenaEvent e = events[i];
                     switch (e.Type)
                     {
-                        case ArenaEventType.Cast:
+                        case ArenaEventType.Skill:
                             // Level 5 or higher casts that are not recasts qualify.
                             if (e.Level >= 5 && !e.IsRecast)
                                 spot = ArenaView.ToWorld(e.X, e.Z);
                             break;
                         case ArenaEventType.CitadelHit:
-                        case ArenaEventType.CitadelFallen:
+                        case ArenaEventType.CitadelDown:
                         {
                             int s = (int)e.Side;
                             if (s < 1 || s > 2 || critical[s])
@@ -1065,7 +1065,7 @@ namespace HoldTheGate
                             Arena arena = ViewArena;
                             // A fallen citadel counts as ratio 0. With no arena it counts as 1, so
                             // nothing triggers.
-                            double ratio = e.Type == ArenaEventType.CitadelFallen ? 0d
+                            double ratio = e.Type == ArenaEventType.CitadelDown ? 0d
                                 : arena != null ? arena.CitadelOf(e.Side).Ratio : 1d;
                             if (ratio > CriticalCitadel)
                                 break;
@@ -1075,7 +1075,7 @@ namespace HoldTheGate
                             spot = ArenaView.ToWorld(e.Side == Side.Olympus ? -26 : 26, 0d);
                             break;
                         }
-                        case ArenaEventType.MatchStarted:
+                        case ArenaEventType.RoundStarted:
                             critical[1] = critical[2] = false;
                             break;
                     }

@@ -85,7 +85,7 @@ namespace HoldTheGate
         {
             // A blank name or an Unknown side returns false before anything is written.
             name = (name ?? "").Trim();
-            if (name.Length == 0 || side == Side.Unknown) return false;
+            if (name.Length == 0 || side == Side.None) return false;
             // Level is clamped to 1..7, so 0 is stored as 1.
             level = Math.Max(1, Math.Min(7, level));
             var rows = Rows();
@@ -122,7 +122,7 @@ namespace HoldTheGate
         public void SetSideAt(int index, Side side)
         {
             var rows = Rows();
-            if (index < 0 || index >= rows.Count || side == Side.Unknown) return;
+            if (index < 0 || index >= rows.Count || side == Side.None) return;
             rows[index].Side = side;
             Commit(rows);
         }
@@ -151,11 +151,11 @@ namespace HoldTheGate
             // Battle reports "sent", Over and Idle have their own queued texts, and any other
             // phase gets the generic one. Only Idle passes the start key as the second argument;
             // every other phase passes an empty string.
-            Say(was == MatchPhase.Battle ? "page.gifts.sent"
+            Say(was == MatchPhase.Playing ? "page.gifts.sent"
                 : was == MatchPhase.Over ? "page.gifts.queuedOver"
-                : was == MatchPhase.Idle ? "page.gifts.queuedStart"
+                : was == MatchPhase.Waiting ? "page.gifts.queuedStart"
                 : "page.gifts.queued", name,
-                was == MatchPhase.Idle ? StartKey() : "");
+                was == MatchPhase.Waiting ? StartKey() : "");
         }
 
         /// <summary>The key that starts a match, or a note that none is bound.

@@ -126,7 +126,7 @@ namespace HoldTheGate
         /// pointers.
         /// </summary>
         public static bool ShouldShowFirstRun(bool connected, bool seen, MatchPhase phase)
-            => !connected && !seen && phase == MatchPhase.Idle;
+            => !connected && !seen && phase == MatchPhase.Waiting;
 
         void Start() { Build(); }
 
@@ -251,7 +251,7 @@ namespace HoldTheGate
             if (_hud == null) _hud = GetComponent<HtgHud>() != null ? GetComponent<HtgHud>() : FindFirstObjectByType<HtgHud>();
 
             Match m = _game != null ? _game.Match : null;
-            MatchPhase phase = m != null ? m.Phase : MatchPhase.Idle;
+            MatchPhase phase = m != null ? m.Phase : MatchPhase.Waiting;
             bool seats = _game != null && _game.Started;
 
             if (_summaryLeft > 0f)
@@ -265,7 +265,7 @@ namespace HoldTheGate
             bool playing = phase == MatchPhase.Playing && _game != null && !_game.Paused;
             // Resetting in Idle makes the next match show the compact card on its first playing
             // tick.
-            if (phase == MatchPhase.Idle) { _compactCd = 0f; _compactLeft = 0f; }
+            if (phase == MatchPhase.Waiting) { _compactCd = 0f; _compactLeft = 0f; }
             if (playing)
             {
                 _compactCd -= dt;
@@ -281,7 +281,7 @@ namespace HoldTheGate
             bool seen = _host.Settings.Get<bool>("guide.seen");
             // The guide counts as seen once the game has started and a match has left Idle, and
             // that choice is persisted in settings.
-            if (!seen && seats && phase != MatchPhase.Idle)
+            if (!seen && seats && phase != MatchPhase.Waiting)
             {
                 _host.Settings.Set("guide.seen", true);
                 seen = true;
@@ -293,8 +293,8 @@ namespace HoldTheGate
 
             // The full card belongs to Idle and RoundOver. It yields to the first-run pointers and
             // to a running summary.
-            bool full = !firstRun && !SummaryUp && _game != null && (phase == MatchPhase.Idle || phase == MatchPhase.RoundOver);
-            bool hintGate = phase == MatchPhase.Idle && _game != null && !dialog;
+            bool full = !firstRun && !SummaryUp && _game != null && (phase == MatchPhase.Waiting || phase == MatchPhase.Intermission);
+            bool hintGate = phase == MatchPhase.Waiting && _game != null && !dialog;
             bool narrow = _ui.Portrait;
             // A portrait or landscape flip forces a card rebuild.
             if (narrow != _portrait) { _portrait = narrow; _cardDirty = true; }
@@ -316,7 +316,7 @@ namespace HoldTheGate
             Set(FirstRun, ref _firstShown, firstRun);
 
             // The low-prompt class is on the HUD prompt exactly while the full card shows in Idle.
-            bool emphasise = full && phase == MatchPhase.Idle;
+            bool emphasise = full && phase == MatchPhase.Waiting;
             if (emphasise != _lowPrompt && _hud != null && _hud.Prompt != null)
             { _lowPrompt = emphasise; _hud.Prompt.EnableInClassList("htg-prompt--low", emphasise); }
             if (compactGate && _cardDirty) _cardDirty = false;
@@ -559,7 +559,7 @@ namespace HoldTheGate
             if (card == null) return;
             Match m = _game != null ? _game.Match : HtgGame.I != null ? HtgGame.I.Match : null;
             // Idle right after a final match would mislabel; GameOver is the guard.
-            bool final = m != null && m.Phase == MatchPhase.GameOver;
+            bool final = m != null && m.Phase == MatchPhase.Over;
 
             // Removes elements with these names, if present, before a new box is added.
             foreach (string name in new[] { "summary-mvp", "summary-rows" }) card.Q(name)?.RemoveFromHierarchy();
@@ -587,7 +587,7 @@ namespace HoldTheGate
             // A final match ranks supporters over all rounds, otherwise only the current round; up
             // to 400 entries are searched.
             IReadOnlyList<(Viewer user, long points)> top = _host.Board.Top(
-                final ? BoardScope.All : BoardScope.Round, 400);
+                final ? BoardScope.Match : BoardScope.Round, 400);
             foreach (Side side in new[] { Side.Olympus, Side.Hades })
             {
                 var col = KitText.E("htg-sum__col htg-sum__col--" + (side == Side.Hades ? "hades" : "olympus"), null);

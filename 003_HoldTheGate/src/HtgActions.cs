@@ -178,7 +178,7 @@ namespace HoldTheGate
             _resetAt = now;
             // The toast names the key currently bound to reset, so it matches after rebinding.
             if (KitUi.I != null)
-                KitUi.I.Hud.Toast(_host.T("toast.resetConfirm", GuideOverlay.KeyName(_host.Bindings.KeyOf("match.reset"))));
+                KitUi.I.Hud.Toast(_host.T("toast.resetConfirm", GuideOverlay.KeyName(_host.Bindings.KeyOf("match.reset"))), null);
             return false;
         }
     }

@@ -119,14 +119,14 @@ namespace HoldTheGate
         public void Refresh(Match m, bool started)
         {
             // With Target None, Update fades all tracks to zero and then stops them.
-            if (m == null || !started || m.Phase == MatchPhase.Ended)
+            if (m == null || !started || m.Phase == MatchPhase.Over)
             { Target = Music.None; return; }
-            if (m.Phase != MatchPhase.Battle) return; // other phases keep the last target
+            if (m.Phase != MatchPhase.Playing) return; // other phases keep the last target
             var a = m.Arena;
             // Either side counts: an attacker citadel at ratio 0.2 gives Peril even while a wrath
             // is active, because peril is checked first.
-            bool peril = a.CitadelOf(Side.Attacker).Ratio < PerilBelow
-                         || a.CitadelOf(Side.Defender).Ratio < PerilBelow;
+            bool peril = a.CitadelOf(Side.Olympus).Ratio < PerilBelow
+                         || a.CitadelOf(Side.Hades).Ratio < PerilBelow;
             Target = peril ? Music.Peril : m.WrathActive ? Music.Wrath : Music.Battle;
         }
 
@@ -185,23 +185,23 @@ namespace HoldTheGate
                 {
                     // Arrows, hits, deaths and wall hits are the chatty kinds, so beyond their own
                     // gap they also share the _chatty burst budget.
-                    case ArenaEventType.Arrow: Sfx("arrow", _arrow, 0.08f, 0.5f); break;
-                    case ArenaEventType.Damage: Sfx("hit", _hit, 0.07f, 0.35f); break;
-                    case ArenaEventType.Death: Sfx("death", _death, 0.09f, 0.5f); break;
-                    case ArenaEventType.WallDamage: Sfx("wall", _wallHit, 0.35f, 0.6f); break;
+                    case ArenaEventType.Attack: Sfx("arrow", _arrow, 0.08f, 0.5f); break;
+                    case ArenaEventType.Hit: Sfx("hit", _hit, 0.07f, 0.35f); break;
+                    case ArenaEventType.Died: Sfx("death", _death, 0.09f, 0.5f); break;
+                    case ArenaEventType.CitadelHit: Sfx("wall", _wallHit, 0.35f, 0.6f); break;
                     case ArenaEventType.SkillWindup: SkillWindup(e); break;
-                    case ArenaEventType.SkillImpact: SkillImpact(e); break;
+                    case ArenaEventType.Skill: SkillImpact(e); break;
                     // Tiers 5 and 6 roar when they arrive; tier 7 does not.
-                    case ArenaEventType.Summon:
+                    case ArenaEventType.Spawned:
                         if (e.Level != 7 && e.Level >= 5) Sfx("roar", _roar, 0.3f, 0.8f);
                         break;
                     // The counter is the same roar at a higher pitch.
-                    case ArenaEventType.WrathCounter: Sfx("roar", _roarHigh, 0f, 1f); break;
+                    case ArenaEventType.WrathStarted: Sfx("roar", _roarHigh, 0f, 1f); break;
                     // A gap of zero means only the burst rules could drop these, and they are not
                     // chatty, so every such event plays.
-                    case ArenaEventType.HornSignal: Sfx("horn", _horn, 0f, 1f); break;
-                    case ArenaEventType.WallBreached: Sfx("break", _wallBreak, 0f, 1f); break;
-                    case ArenaEventType.WinConditionMet: Sfx("fanfare", _fanfare, 0f, 1f); break;
+                    case ArenaEventType.RoundStarted: Sfx("horn", _horn, 0f, 1f); break;
+                    case ArenaEventType.CitadelDown: Sfx("break", _wallBreak, 0f, 1f); break;
+                    case ArenaEventType.MatchEnded: Sfx("fanfare", _fanfare, 0f, 1f); break;
                 }
             }
         }

@@ -44,7 +44,7 @@ namespace HoldTheGate
         /// Only a missing match or the Idle phase counts as not started, so a Finished match is
         /// still Started, which is why several checks below test Finished separately.
         /// </summary>
-        public bool Started => Match != null && Match.Phase != MatchPhase.Idle;
+        public bool Started => Match != null && Match.Phase != MatchPhase.Waiting;
         public bool Paused { get; private set; }
         public float IdleSeconds { get; private set; }
 
@@ -194,12 +194,12 @@ namespace HoldTheGate
                 Free.CopyFrom(FreeConfig.From(SettingsDict()));
                 return;
             }
-            if (key == "roster.stats" && Match != null && Match.Phase == MatchPhase.Idle)
+            if (key == "roster.stats" && Match != null && Match.Phase == MatchPhase.Waiting)
             {
                 Roster.CopyFrom(HoldTheGate.Roster.FromJson(_host.Settings.Get<string>(key)));
                 return;
             }
-            if (Match != null && Match.Phase == MatchPhase.RoundOver) ApplyRoundSettings();
+            if (Match != null && Match.Phase == MatchPhase.Intermission) ApplyRoundSettings();
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace HoldTheGate
             if (Game == null || Hotkeys.TextFieldFocused()) return false;
             // Idle, paused and finished matches get through; only an unpaused round in play
             // returns false.
-            if (Started && !Paused && Match.Phase != MatchPhase.Finished) return false;   // a round in play: nothing
+            if (Started && !Paused && Match.Phase != MatchPhase.Over) return false;   // a round in play: nothing
             StartOrRestart();
             return true;
         }
@@ -294,7 +294,7 @@ namespace HoldTheGate
             if (Game == null) return;
             EndPreview();
             if (Paused) { SetPaused(false); return; }
-            if (Started && Match.Phase != MatchPhase.Finished) return;
+            if (Started && Match.Phase != MatchPhase.Over) return;
             ApplyRoundSettings();
             // Past the earlier return, Started here means Finished; a first match from Idle skips
             // the reset.
@@ -305,7 +305,7 @@ namespace HoldTheGate
             Match.Start();   // intermission comes first
         }
 
-        public bool CanPreview => Game != null && !Paused && (Match.Phase == MatchPhase.Idle || Match.Phase == MatchPhase.RoundOver);
+        public bool CanPreview => Game != null && !Paused && (Match.Phase == MatchPhase.Waiting || Match.Phase == MatchPhase.Intermission);
 
         public bool PreviewSkill(Side side, int level)
         {
@@ -355,7 +355,7 @@ namespace HoldTheGate
         public bool TogglePause()
         {
             Init();
-            if (Game == null || !Started || Match.Phase == MatchPhase.Finished) return false;
+            if (Game == null || !Started || Match.Phase == MatchPhase.Over) return false;
             if (Paused) { SetPaused(false); return true; }
             PausedByStreamer = true;
             SetPaused(true);
@@ -401,7 +401,7 @@ namespace HoldTheGate
 
         void CheckIdle()
         {
-            if (!Started || Paused || Match.Phase == MatchPhase.Finished) return;
+            if (!Started || Paused || Match.Phase == MatchPhase.Over) return;
             // A positive override wins; otherwise the setting, never below 1 minute. A setting of
             // 0 therefore pauses after 60 seconds without a real viewer.
             float minutes = idleMinutesOverride > 0 ? idleMinutesOverride : Mathf.Max(1, _host.Settings.Get<int>("idlePauseMinutes"));
@@ -427,7 +427,7 @@ namespace HoldTheGate
             if (!Started) return;
             // Idle time uses unscaled time and is not counted for a Finished match, while the step
             // below uses scaled deltaTime.
-            if (Match.Phase != MatchPhase.Finished) { IdleSeconds += Time.unscaledDeltaTime; CheckIdle(); }
+            if (Match.Phase != MatchPhase.Over) { IdleSeconds += Time.unscaledDeltaTime; CheckIdle(); }
 
             using (MkStep.Auto()) Game.Step(Time.deltaTime);
             // A wrong-team gift's clear never reaches the HUD as a side event: deliver it as a toast.
@@ -640,39 +640,39 @@ namespace HoldTheGate
         }
 
         /// <summary>
-        /// _ctxOwner holds who is casting: CastStart and State set it, and Ability clears it, so
-        /// damage events between them score for that viewer. Effects and blessings carry their own
+        /// _ctxOwner holds who is casting: Skill and Attack set it, and Strike clears it, so
+        /// damage events between them score for that viewer. Citadel hits and blessings carry their own
         /// owner.
         /// </summary>
         void React(ArenaEvent e)
         {
             switch (e.Type)
             {
-                case ArenaEventType.Summon:
+                case ArenaEventType.Spawned:
                     if (e.Owner != null && e.Owner != AutoOwner)
                         ReactionProbe.Report("game", $"summon {e.Side} L{e.Level} {Name(e.Owner)}");
                     break;
-                case ArenaEventType.CastStart:
-                case ArenaEventType.State:
+                case ArenaEventType.Skill:
+                case ArenaEventType.Attack:
                     _ctxOwner = e.Owner == AutoOwner ? null : e.Owner;
                     break;
-                case ArenaEventType.Ability:
+                case ArenaEventType.Strike:
                     _ctxOwner = null;
                     if (e.Kind == "bolt") ReactionProbe.Report("game", "bolt " + e.Side);
                     break;
-                case ArenaEventType.Damage:
+                case ArenaEventType.Hit:
                     if (e.Kind != "dot") Score(_ctxOwner, e.Amount);   // arena-owned DoT is every living enemy at once: nobody's score
                     break;
-                case ArenaEventType.Effect:
+                case ArenaEventType.CitadelHit:
                     if (e.Owner != AutoOwner) Score(e.Owner, e.Amount);
                     break;
-                case ArenaEventType.Pulse:
+                case ArenaEventType.Healed:
                     if (e.Amount > 0) ReactionProbe.Report("game", "citadel healed " + e.Side);
                     break;
-                case ArenaEventType.Judgment:
+                case ArenaEventType.Empowered:
                     if (e.Kind == "bless") Score(e.Owner, e.Amount);
                     break;
-                case ArenaEventType.MatchEnd:
+                case ArenaEventType.RoundEnded:
                     // The winning side maps to 1 for Olympus, 2 for Hades and 0 otherwise.
                     _host.EndRound(e.Side == Side.Olympus ? 1 : e.Side == Side.Hades ? 2 : 0);
                     _damage.Clear(); _hinted.Clear();

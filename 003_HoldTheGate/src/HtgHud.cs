@@ -989,12 +989,12 @@ namespace HoldTheGate
                     // The event amount carries the round number, cast to int for the text.
                     Flash(T("hud.roundStart", (int)e.Amount));
                     break;
-                case ArenaEventType.Wrath:
+                case ArenaEventType.WrathStarted:
                     Flash(T("hud.wrath"));
                     break;
                 case ArenaEventType.RoundEnded:
                     // Not when the match is won, and not over the kit's end screen.
-                    if (m == null || m.Phase != MatchPhase.Victory)
+                    if (m == null || m.Phase != MatchPhase.Over)
                     {
                         if (_ui == null || !_ui.Hud.SummaryVisible)
                         {
@@ -1025,7 +1025,7 @@ namespace HoldTheGate
                 return;
             }
 
-            bool done = m != null && m.Phase == MatchPhase.Victory;
+            bool done = m != null && m.Phase == MatchPhase.Over;
             bool show = m == null || !started || paused || done;
             if (show != _promptShown)
             {
@@ -1092,11 +1092,11 @@ namespace HoldTheGate
                 RoundText.text = Up(T("hud.round", round, best));
             }
 
-            bool wait = m.Phase == MatchPhase.Intermission || m.Phase == MatchPhase.Arranging;
+            bool wait = m.Phase == MatchPhase.Intermission || m.Phase == MatchPhase.Countdown;
             // Fighting shows the whole seconds left, rounded up and floored at zero; intermission
             // and arranging show the phase countdown; any other phase gives -1, which blanks the
             // timer. Example: 83.2 seconds left gives 84, shown as 1:24.
-            int clock = m.Phase == MatchPhase.Fighting ? Mathf.Max(0, Mathf.CeilToInt((float)m.TimeLeft))
+            int clock = m.Phase == MatchPhase.Playing ? Mathf.Max(0, Mathf.CeilToInt((float)m.TimeLeft))
                 : wait ? Mathf.CeilToInt((float)m.PhaseLeft)
                 : -1;
 
@@ -1214,7 +1214,7 @@ namespace HoldTheGate
             var g = HtgGame.I != null ? HtgGame.I : _game;
             var game = g?.Game;
             int cap = _portrait ? BoardRowsTall : BoardRowsWide;
-            var all = _host.Board.Top(BoardScope.Session, 400);
+            var all = _host.Board.Top(BoardScope.Match, 400);
             for (int i = 1; i <= 2; i++)
             {
                 var u = _side[i];
@@ -1466,7 +1466,7 @@ namespace HoldTheGate
             {
                 // Big results use eventful priority in the kit's toast queue.
                 _ui.Hud.Toast(text, v, Cls(r.Level >= BigGiftLevel, r.Side),
-                    r.Level >= BigGiftLevel ? ToastPriority.Eventful : ToastPriority.Normal);
+                    r.Level >= BigGiftLevel ? ToastPriority.Urgent : ToastPriority.Normal);
             }
         }
 

@@ -73,8 +73,8 @@ namespace HoldTheGate
             Int(s, "camera", "orbitSeconds", 40, 15, 120, true, 5);
             Float(s, "camera", "mouseSensitivity", 1d, 0.3d, 3d, 0.1d);
             //hidden carriers: data kept in settings
-            Hide(s, new SettingDef { Key = GiftsKey, Group = "gifts", Kind = SettingKind.String, Default = "", Max = 0d });
-            Hide(s, new SettingDef { Key = RosterKey, Group = "gifts", Kind = SettingKind.String, Default = "", Max = 0d, LiveApply = false });
+            Hide(s, new SettingDef { Key = GiftsKey, Group = "gifts", Kind = SettingKind.Text, Default = "", Max = 0d });
+            Hide(s, new SettingDef { Key = RosterKey, Group = "gifts", Kind = SettingKind.Text, Default = "", Max = 0d, LiveApply = false });
             Hide(s, new SettingDef { Key = GuideKey, Group = "general", Kind = SettingKind.Bool, Default = false });
             //retuned kit defaults
             SettingDef round = s.Find("roundSeconds");

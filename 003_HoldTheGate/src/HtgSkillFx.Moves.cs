@@ -302,7 +302,7 @@ namespace HoldTheGate
       // A caster standing on the target falls back to the side's direction.
       if (dir.sqrMagnitude < 0.0001f) dir = castDir;
       dir.Normalize();
-      if (!caster && skill.Shape == SkillShape.Point) from = centre - dir * 6f;
+      if (!caster && skill.Shape == SkillShape.Single) from = centre - dir * 6f;
       Fx fx;
       Color colour;
       switch (kind)

@@ -263,21 +263,21 @@ namespace HoldTheGate
       // Each arena event type goes to its own builder; types not listed show nothing.
       switch (e.Type)
       {
-        case ArenaEventType.Windup:
+        case ArenaEventType.SkillWindup:
           return PlayWindup(e, view);
-        case ArenaEventType.WindupCancel:
+        case ArenaEventType.SkillCancelled:
           CancelWindup(e);
           return null;
         case ArenaEventType.Skill:
           return PlaySkill(e, view);
-        case ArenaEventType.Bolt:
+        case ArenaEventType.Strike:
           // A bolt of kind "wrath" is the lightning strike; every other bolt is an arrow or
           // fireball.
           return e.Kind == "wrath" ? PlayWrath(e) : PlayBolt(e);
         // A shield event raises or refreshes its side's dome for the citadel's remaining shield
         // seconds, taken from a fresh FreeConfig's share time when no arena is current, and then
         // plays the heal burst at the same spot.
-        case ArenaEventType.Shield:
+        case ArenaEventType.Healed:
         {
           // Side.None has no dome slot.
           if (e.Side == Side.None) return null;

@@ -405,13 +405,13 @@ namespace HoldTheGate
             // 6.0.
             float ringR = Mathf.Clamp(height * 0.75f, 2.2f, 6.5f);
             var halo = MeshGen.Shape("SideRing", MeshGen.FlatQuad(new Color(sc.r, sc.g, sc.b, 0.9f)),
-                KitMaterials.Particle(KitMaterials.Tex.SoftGlow), go.transform,
+                KitMaterials.Particle(KitMaterials.Tex.Ring), go.transform,
                 new Vector3(0f, 0.06f / sx, 0f), Vector3.one * (ringR / sx));
             halo.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             // Parented to the halo, so it inherits the halo's scale: 0.95 of the ring size, with a
             // world lift of 0.01 × ringR.
             var fill = MeshGen.Shape("SideGlow", MeshGen.FlatQuad(new Color(sc.r, sc.g, sc.b, 0.3f)),
-                KitMaterials.Particle(KitMaterials.Tex.Soft), halo.transform,
+                KitMaterials.Particle(KitMaterials.Tex.Dot), halo.transform,
                 new Vector3(0f, 0.01f, 0f), Vector3.one * 0.95f);
             fill.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }

@@ -86,15 +86,15 @@ namespace HoldTheGate
         /// </summary>
         VisualElement _numLayer;
         /// <summary>Owner of the open attack context, from the last Attack or
-        /// Forecast event; null when none is open.</summary>
+        /// Skill event; null when none is open.</summary>
         string _ctxOwner;
 
-        /// <summary>Crowning collector: a Forecast of level 5 or more opens it,
+        /// <summary>Crowning collector: a Skill of level 5 or more opens it,
         /// matching hits and kills add to it, and the next attack-related event
         /// or the end of the batch flushes it as ONE aggregate number.</summary>
         Agg _agg;
         /// <summary>
-        /// Kind is matched against later Hit and TargetDied events, X and Z place the total at the
+        /// Kind is matched against later Hit and CitadelHit events, X and Z place the total at the
         /// forecast's point, and Level sets its size and height.
         /// </summary>
         sealed class Agg
@@ -197,18 +197,18 @@ namespace HoldTheGate
             {
                 switch (e.Type)
                 {
-                    case ArenaEventType.Forecast:
+                    case ArenaEventType.Skill:
                     case ArenaEventType.Attack:
                         // A new attack context: flush the open aggregate, take the
-                        // owner, and open a collector for a high-level Forecast.
+                        // owner, and open a collector for a high-level Skill.
                         FlushAgg();
                         // The auto owner clears the context, so automatic hits show no numbers. An
-                        // automatic Forecast still opens a collector, but FlushAgg renders nothing
+                        // automatic Skill still opens a collector, but FlushAgg renders nothing
                         // for it.
                         _ctxOwner = e.Owner == AutoOwner ? null : e.Owner;
-                        // Only a Forecast of level 5 or more opens a collector; an Attack never
+                        // Only a Skill of level 5 or more opens a collector; an Attack never
                         // does.
-                        if (e.Type == ArenaEventType.Forecast && e.Level >= 5)
+                        if (e.Type == ArenaEventType.Skill && e.Level >= 5)
                         {
                             _agg = new Agg { Kind = e.Kind, X = e.X, Z = e.Z, Level = e.Level };
                         }
@@ -219,12 +219,12 @@ namespace HoldTheGate
                     case ArenaEventType.Hit when _agg != null && e.Kind == _agg.Kind:
                         _agg.Sum += e.Amount;
                         continue;
-                    case ArenaEventType.TargetDied when _agg != null && e.Kind == _agg.Kind:
+                    case ArenaEventType.CitadelHit when _agg != null && e.Kind == _agg.Kind:
                         _agg.Sum += e.Amount;
                         continue;
                     // Flushed before the owner is cleared, so the aggregate still has its owner
                     // when it renders.
-                    case ArenaEventType.AttackEnd:
+                    case ArenaEventType.Strike:
                         FlushAgg(); // the open forecast ends here
                         _ctxOwner = null;
                         continue;
@@ -241,7 +241,7 @@ namespace HoldTheGate
                             big: e.Amount >= 300);
                         continue;
                     // A round that ends with no winner shows nothing.
-                    case ArenaEventType.RoundEnd when e.Side != Side.None:
+                    case ArenaEventType.RoundEnded when e.Side != Side.None:
                         Fireworks(e.Side);
                         continue;
                 }
@@ -386,7 +386,7 @@ namespace HoldTheGate
         {
             ReactionProbe.Report("game", $"round won {winner}");
             // Over the winner's side of the field.
-            float x = winner == Side.Good ? -30 : 30;
+            float x = winner == Side.Olympus ? -30 : 30;
             for (int i = 0; i < 3; i++)
             {
                 // Three bursts 6 units apart, the outer two at height 12 with effect 2 and the

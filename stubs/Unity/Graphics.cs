@@ -250,6 +250,10 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); }
         public void SetColors(List<Color> v) => colors = v.ToArray();
+        public void SetColors(List<Color32> v) => colors = v.Select(c => (Color)c).ToArray();
+        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
+        public bool isReadable => true;
+        public int subMeshCount => 1;
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void Clear() { vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; triangles = new int[0]; }
@@ -277,7 +281,10 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        public static Matrix4x4 identity => default;
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+        public Vector4 GetColumn(int i) => i == 0 ? new Vector4(m00, m10, m20, m30) : i == 1 ? new Vector4(m01, m11, m21, m31)
+            : i == 2 ? new Vector4(m02, m12, m22, m32) : new Vector4(m03, m13, m23, m33);
     }
 
     public class MeshFilter : Component

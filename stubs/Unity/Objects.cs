@@ -138,6 +138,7 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T c) => (c = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
@@ -210,6 +211,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Owner.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => Owner.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => Owner.GetComponentInParent<T>();
         internal virtual void OnCloned() { }
         internal override void DestroyNow()

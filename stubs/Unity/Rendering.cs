@@ -122,7 +122,9 @@ namespace UnityEngine.Rendering.Universal
         public bool renderPostProcessing { get; set; }
         public AntialiasingMode antialiasing { get; set; }
         public bool renderShadows { get; set; } = true;
+        public AntialiasingQuality antialiasingQuality { get; set; }
     }
+    public enum AntialiasingQuality { Low, Medium, High }
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
 
     public static class CameraExtensions

@@ -38,6 +38,8 @@ namespace UnityEngine.TextCore.Text
         public FaceInfo faceInfo { get; private set; }
         public List<FontAsset> fallbackFontAssetTable { get; set; }
         public AtlasPopulationMode atlasPopulationMode { get; set; }
+        public bool HasCharacter(uint unicode, bool searchFallbacks = false, bool tryAddCharacter = false) =>
+            characterLookupTable.ContainsKey(unicode) || (searchFallbacks && fallbackFontAssetTable != null && fallbackFontAssetTable.Any(f => f != null && f.HasCharacter(unicode, true, tryAddCharacter)));
         public static FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
             int atlasWidth, int atlasHeight, AtlasPopulationMode mode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true) =>
             font == null ? null : new FontAsset { sourceFontFile = font, faceInfo = new FaceInfo { pointSize = samplingPointSize }, atlasPopulationMode = mode };

@@ -311,8 +311,20 @@ namespace UnityEngine.UIElements
         public int count => _sheets.Count;
     }
 
-    public interface IPanel { VisualElement visualTree { get; } FocusController focusController { get; } }
-    internal sealed class Panel : IPanel { public VisualElement visualTree { get; set; } public FocusController focusController { get; } = new FocusController(); }
+    public interface IPanel { VisualElement visualTree { get; } FocusController focusController { get; } VisualElement Pick(Vector2 point); }
+    internal sealed class Panel : IPanel
+    {
+        public VisualElement visualTree { get; set; }
+        public FocusController focusController { get; } = new FocusController();
+        // The topmost shown, pickable element whose box holds the point.
+        public VisualElement Pick(Vector2 point) => visualTree?.Self().LastOrDefault(e => e.pickingMode == PickingMode.Position
+            && e.resolvedStyle.display != DisplayStyle.None && e.worldBound.Contains(point));
+    }
+    public static class RuntimePanelUtils
+    {
+        // Panels are laid out at screen scale.
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screen) => screen;
+    }
     public sealed class FocusController { public Focusable focusedElement { get; internal set; } }
     public class Focusable { }
 
@@ -348,6 +360,8 @@ namespace UnityEngine.UIElements
         public IPanel panel => OwnPanel ?? parent?.panel;
         public Rect worldBound => new Rect(0, 0, resolvedStyle.width, resolvedStyle.height);
         public Rect layout => worldBound;
+        public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
+        public enum MeasureMode { Undefined, Exactly, AtMost }
         public Rect contentRect => worldBound;
         public bool enabledSelf => _enabled;
         public bool enabledInHierarchy => _enabled && (parent == null || parent.enabledInHierarchy);
@@ -467,12 +481,14 @@ namespace UnityEngine.UIElements
         public static VisualElement Q(this VisualElement e, string name, string className) => e.Q<VisualElement>(name, className == null ? null : new[] { className });
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement => new UQueryBuilder<T>(Find<T>(e, name, classes?.Length > 0 ? classes : null));
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes);
+        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className == null ? null : new[] { className });
     }
     public struct UQueryBuilder<T> where T : VisualElement
     {
         readonly IEnumerable<T> _items;
         internal UQueryBuilder(IEnumerable<T> items) { _items = items; }
         public List<T> ToList() => _items.ToList();
+        public void ToList(List<T> results) { results.Clear(); results.AddRange(_items); }
         public T First() => _items.FirstOrDefault();
         public void ForEach(Action<T> a) { foreach (var i in _items.ToList()) a(i); }
         public UQueryBuilder<T> Class(string c) => new UQueryBuilder<T>(_items.Where(e => e.ClassListContains(c)));
@@ -500,6 +516,12 @@ namespace UnityEngine.UIElements
     {
         public virtual string text { get; set; } = "";
         public bool enableRichText { get; set; } = true;
+        // No text engine: a line of the resolved font size, with glyphs a little over half as wide as tall.
+        public Vector2 MeasureTextSize(string s, float width, MeasureMode wm, float height, MeasureMode hm)
+        {
+            float size = resolvedStyle.fontSize;
+            return new Vector2((s ?? "").Length * size * 0.55f, size * 1.2f);
+        }
     }
     public class Label : TextElement
     {
