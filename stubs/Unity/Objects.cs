@@ -172,10 +172,10 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (Destroyed) return;
+            base.DestroyNow();
             foreach (var ch in transform.Children.ToArray()) ch.gameObject.DestroyNow();
             foreach (var c in Components.ToArray()) c.DestroyNow();
             transform.parent?.Children.Remove(transform);
-            base.DestroyNow();
         }
 
         internal static GameObject CloneTree(GameObject src, Transform parent)
@@ -217,7 +217,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (Destroyed) return;
-            if (this is Transform) { if (!Owner.Destroyed) Owner.DestroyNow(); return; }
+            if (this is Transform && !Owner.Destroyed) { Owner.DestroyNow(); return; }
             if (this is Behaviour b) b.Teardown();
             Owner?.Components.Remove(this);
             base.DestroyNow();
