@@ -174,7 +174,7 @@ namespace UnityEngine
                 if (t.LoadImage(File.ReadAllBytes(file))) o = t;
             }
             else if (type.IsAssignableFrom(typeof(AudioClip)) && ext == ".wav") o = AudioClip.FromWav(name, File.ReadAllBytes(file));
-            else if (type.IsAssignableFrom(typeof(UIElements.StyleSheet)) && ext == ".uss")
+            else if ((type.IsAssignableFrom(typeof(UIElements.StyleSheet)) || type == typeof(UIElements.ThemeStyleSheet)) && (ext == ".uss" || ext == ".tss"))
                 o = type == typeof(UIElements.ThemeStyleSheet) ? new UIElements.ThemeStyleSheet() : new UIElements.StyleSheet();
             else if (type.IsAssignableFrom(typeof(Font)) && (ext == ".ttf" || ext == ".otf")) o = new Font(file);
             if (o != null) o.name = name;
