@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using BelreLio.Kit;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace HoldTheGate.Tests
+{
+    [Collection("Unity")]
+    public class KitTests
+    {
+        /// <summary>A host with the kit's UI beside it, as the start builds it but without the game.</summary>
+        static KitUi Kit()
+        {
+            UnityScene.Fresh();
+            var go = new GameObject("kit");
+            go.SetActive(false);
+            go.AddComponent<KitHost>();
+            go.AddComponent<KitUi>();
+            go.SetActive(true);
+            UnityScene.Frames(2);
+            return KitUi.I;
+        }
+
+        [Fact]
+        public void SettingsPanelChangesExportsAndImports()
+        {
+            var ui = Kit();
+            var host = KitHost.I;
+            ui.Settings.Open();
+            ((Toggle)ui.Settings.Controls["screenShake"]).value = false;
+            Assert.False(host.Settings.Get<bool>("screenShake"));
+
+            ui.Settings.Root.Q<Button>("settings-export").Click();
+            Assert.True(File.Exists(SettingsPanel.ExportPath));
+            host.Settings.Set("screenShake", true);
+            ui.Settings.Root.Q<Button>("settings-import").Click();
+            Assert.False(host.Settings.Get<bool>("screenShake"));
+
+            UnityScene.Frames(60);   // the save waits half a second after the last change
+            Assert.Contains("screenShake", FilePersistence.Read(KitHost.SettingsFile));
+        }
+
+        [Fact]
+        public void KeysPageRebindsAndHotkeysFireTheNewKey()
+        {
+            var ui = Kit();
+            var host = KitHost.I;
+            host.Bindings.Register("test.go", "act.test.go", "g");
+            string fired = null;
+            host.Hotkeys.Fired += id => fired = id;
+            ui.Settings.Open();
+            ui.Settings.ShowGroup("keys");
+            UnityScene.Frames(1);
+
+            ui.Settings.Root.Q<Button>("key-test.go").Click();
+            Assert.True(KeysPage.Capturing);
+            Keyboard.current.Press(Key.LeftCtrl);
+            Keyboard.current.Tap(Key.K);
+            Keyboard.current.Release(Key.LeftCtrl);
+            UnityScene.Frames(3);
+            Assert.False(KeysPage.Capturing);
+            Assert.Equal("ctrl+k", host.Bindings.KeyOf("test.go"));
+            Assert.Null(fired);   // the capturing press is not an action
+
+            Keyboard.current.Tap(Key.G);
+            UnityScene.Frames(2);
+            Assert.Null(fired);
+            Keyboard.current.Press(Key.LeftCtrl);
+            Keyboard.current.Tap(Key.K);
+            Keyboard.current.Release(Key.LeftCtrl);
+            UnityScene.Frames(2);
+            Assert.Equal("test.go", fired);
+        }
+
+        [Fact]
+        public void UnityHttpAndAvatarCacheFetchOverTheNetwork()
+        {
+            var dir = UnityScene.Fresh();
+            var png = new Texture2D(4, 4);
+            png.SetPixels32(0, 0, 4, 4, new Color32[16]);
+            byte[] image = png.EncodeToPNG();
+            int port = UnityScene.FreePort();
+            using var server = new HttpListener();
+            server.Prefixes.Add($"http://localhost:{port}/");
+            server.Start();
+            _ = Task.Run(async () =>
+            {
+                while (server.IsListening)
+                {
+                    var c = await server.GetContextAsync();
+                    var auth = c.Request.Headers["Authorization"];
+                    byte[] body = c.Request.Url.AbsolutePath == "/a.png" ? image : System.Text.Encoding.UTF8.GetBytes("{\"auth\":\"" + auth + "\"}");
+                    c.Response.StatusCode = c.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
+                    await c.Response.OutputStream.WriteAsync(body);
+                    c.Response.Close();
+                }
+            });
+
+            var http = new UnityHttp();
+            var get = http.Get($"http://localhost:{port}/x", "k1", 5000, CancellationToken.None);
+            var missing = http.Post($"http://localhost:{port}/missing", null, "{}", 5000, CancellationToken.None);
+            Assert.True(UnityScene.Until(() => get.IsCompleted && missing.IsCompleted));
+            Assert.Equal(200, get.Result.Status);
+            Assert.Contains("Bearer k1", get.Result.Body);
+            Assert.Equal(404, missing.Result.Status);
+            Assert.False(missing.Result.NetworkError);
+
+            Texture2D got = null;
+            var cache = new AvatarCache(Path.Combine(dir, "avatars"));
+            cache.Get("u1", $"http://localhost:{port}/a.png", t => got = t);
+            Assert.True(UnityScene.Until(() => got != null));
+            Assert.False(cache.IsPlaceholder(got));
+            server.Stop();
+            Texture2D again = null;
+            var fresh = new AvatarCache(Path.Combine(dir, "avatars"));
+            fresh.Get("u1", $"http://localhost:{port}/a.png", t => again = t);
+            Assert.NotNull(again);   // from the disk copy, with the server gone
+            Assert.False(fresh.IsPlaceholder(again));
+        }
+
+        [Fact]
+        public void FxDirectorKeepsToItsBudget()
+        {
+            UnityScene.Fresh();
+            var go = new GameObject("fx");
+            go.SetActive(false);
+            var fx = go.AddComponent<FxDirector>();
+            fx.maxActive = 3;
+            fx.maxPerSecond = 100;
+            go.SetActive(true);
+            for (int i = 0; i < 5; i++) fx.Play(1, Vector3.zero, "v" + i, "Rose");
+            Assert.Equal(3, fx.ActiveCount);
+            UnityScene.Frames(600);
+            Assert.Equal(0, fx.ActiveCount);   // each effect ends after its life
+        }
+
+        [Fact]
+        public void QualityManagerFollowsFrameTimesInAutoMode()
+        {
+            UnityScene.Fresh();
+            var q = new GameObject("q").AddComponent<QualityManager>();
+            q.SetMode("auto");
+            Assert.True(q.Auto);
+            int start = q.Current;
+            for (int i = 0; i < 400; i++) q.Sample(0.05f);   // 20 fps for longer than the window
+            Assert.True(q.Current < start);
+            q.SetMode(QualityManager.Levels[QualityManager.Levels.Length - 1].Name);
+            Assert.False(q.Auto);
+            for (int i = 0; i < 400; i++) q.Sample(0.05f);
+            Assert.Equal(QualityManager.Levels.Length - 1, q.Current);
+        }
+    }
+}
