@@ -689,5 +689,29 @@ namespace UnityEngine.UIElements
                 return _root;
             }
         }
+
+        // Keyboard navigation as a runtime panel has it: Tab moves the focus to the next shown
+        // button (logged, since nothing is drawn), Enter clicks the focused one.
+        void Update()
+        {
+            var kb = InputSystem.Keyboard.current;
+            if (kb == null || _root == null) return;
+            var focus = ((Panel)_root.panel).focusController;
+            if (kb[InputSystem.Key.Tab].wasPressedThisFrame)
+            {
+                var buttons = _root.Self().OfType<Button>().Where(b => b.enabledInHierarchy && Shown(b)).ToList();
+                if (buttons.Count == 0) return;
+                var next = buttons[(buttons.IndexOf(focus.focusedElement as Button) + 1) % buttons.Count];
+                next.Focus();
+                Debug.Log("[UI] focus: " + (next.text.Length > 0 ? next.text : next.name));
+            }
+            else if (kb[InputSystem.Key.Enter].wasPressedThisFrame && focus.focusedElement is Button f && Shown(f)) f.Click();
+        }
+
+        static bool Shown(VisualElement e)
+        {
+            for (; e != null; e = e.parent) if (e.style.display == DisplayStyle.None) return false;
+            return true;
+        }
     }
 }

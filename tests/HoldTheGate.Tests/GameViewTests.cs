@@ -1,0 +1,101 @@
+using System.Linq;
+using BelreLio.Kit;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace HoldTheGate.Tests
+{
+    [Collection("Unity")]
+    public class GameViewTests
+    {
+        [Fact]
+        public void SynthRendersAudibleClips()
+        {
+            var clip = Synth.Summon(5);
+            var data = new float[clip.samples * clip.channels];
+            Assert.True(clip.GetData(data, 0));
+            Assert.Contains(data, v => Mathf.Abs(v) > 0.01f);
+            Assert.True(Synth.Thunder().length > Synth.Arrow().length);
+        }
+
+        [Fact]
+        public void GiftsPageListsAndEditsTheGiftMap()
+        {
+            UnityScene.StartGame();
+            var page = HtgGame.I.GiftsPage;
+            KitUi.I.Settings.Open();
+            KitUi.I.Settings.ShowGroup("gifts");
+            UnityScene.Frames(1);
+            Assert.Contains(KitUi.I.Settings.Root.Query<Label>().ToList(), l => l.text == "Rose");
+
+            Assert.True(page.AddGift("Universe", Side.Hades, 6));
+            Assert.Equal(6, HtgGame.I.Gifts.Match("Universe").Level);
+            Assert.Contains("Universe", KitHost.I.Settings.Get<string>(HtgSettings.GiftsKey));
+            Assert.False(page.AddGift("Rose", Side.None, 1));
+
+            page.TestGift("Universe");
+            Assert.Equal("page.gifts.queuedStart", page.StatusKey);
+            Keyboard.current.Tap(Key.Space);
+            UnityScene.Frames(60 * 8);
+            page.TestGift("Universe");
+            Assert.Equal("page.gifts.sent", page.StatusKey);
+            UnityScene.Frames(2);
+            Assert.Contains(HtgGame.I.Match.Arena.Fighters, f => f.Side == Side.Hades && f.Level == 6);
+        }
+
+        [Fact]
+        public void CharactersPageEditsTheRosterForBothSides()
+        {
+            UnityScene.StartGame();
+            var page = HtgGame.I.CharactersPage;
+            page.Level = 3;
+            page.Set(Side.Olympus, CharStat.Hp, 1234);
+            Assert.Equal(1234, HtgGame.I.Roster.Get(Side.Olympus, 3).Hp);
+            Assert.Equal(1234, HtgGame.I.Roster.Get(Side.Hades, 3).Hp);   // linked
+            page.Linked = false;
+            page.Set(Side.Hades, CharStat.Hp, 2000);
+            Assert.Equal(1234, page.Get(Side.Olympus, CharStat.Hp));
+            Assert.Equal(2000, HtgGame.I.Roster.Get(Side.Hades, 3).Hp);
+        }
+
+        [Fact]
+        public void ArenaShowsABodyForEachSpawnedFighter()
+        {
+            UnityScene.StartGame();
+            KitHost.I.Settings.Set("autoSpawn", false);
+            Keyboard.current.Tap(Key.Space);
+            UnityScene.Frames(60 * 8);
+            var view = Object.FindAnyObjectByType<ArenaView>();
+            int before = view.ActiveCount;
+            Keyboard.current.Tap(Key.Digit2);
+            UnityScene.Frames(2);
+            Keyboard.current.Press(Key.LeftShift); Keyboard.current.Tap(Key.Digit4); Keyboard.current.Release(Key.LeftShift);
+            UnityScene.Frames(3);
+            var arena = HtgGame.I.Match.Arena;
+            Assert.Contains(arena.Fighters, f => f.Side == Side.Olympus && f.Level == 2);
+            Assert.Contains(arena.Fighters, f => f.Side == Side.Hades && f.Level == 4);
+            Assert.Equal(arena.Fighters.Count(f => f.Alive), view.ActiveCount);
+            Assert.True(view.ActiveCount >= before + 2);
+        }
+
+        [Fact]
+        public void EnvironmentShowsCitadelDamageAndTheCameraKeepsOutOfIt()
+        {
+            UnityScene.StartGame();
+            Keyboard.current.Tap(Key.Space);
+            UnityScene.Frames(60 * 8);
+            var env = Object.FindAnyObjectByType<HtgEnvironment>();
+            var hades = env.CitadelAnchor(Side.Hades);
+            int Standing() => hades.GetComponentsInChildren<Renderer>().Length;
+            int whole = Standing();
+            var cit = HtgGame.I.Match.Arena.CitadelOf(Side.Hades);
+            cit.Hp = cit.MaxHp * 0.3;
+            UnityScene.Frames(2);
+            Assert.True(Standing() < whole);
+            Assert.True(env.CitadelAnchor(Side.Olympus).GetComponentsInChildren<Renderer>().Length == whole);
+            Assert.True(hades.position.x > 0);   // Hades holds the east end, where the camera's fallback box is
+        }
+    }
+}
