@@ -71,6 +71,15 @@ namespace HoldTheGate
             }
         }
 
+        /// <summary>Triangles from the centre out to an arc of the given radius around +z.</summary>
+        private static void Fan(Builder b, int segments, float degrees, float r, Color centre, Color rim)
+        {
+            int mid = b.Add(Vector3.zero, centre, new Vector2(0.5f, 0f));
+            int first = b.V.Count;
+            for (int i = 0; i <= segments; i++) b.Add(Flat(-degrees / 2f + degrees * i / segments, r), rim, new Vector2((float)i / segments, 1f));
+            for (int i = 0; i < segments; i++) b.Tri(mid, first + i, first + i + 1);
+        }
+
         /// <summary>A square of side 2 on the ground.</summary>
         public static Mesh FlatQuad(Color c) => Cached("quad" + c, () =>
         {
@@ -84,12 +93,8 @@ namespace HoldTheGate
         public static Mesh FxDisc(Color c, float solid) => Cached("disc" + c + solid, () =>
         {
             var b = new Builder();
-            int centre = b.Add(Vector3.zero, c, new Vector2(0.5f, 0.5f));
-            int first = b.V.Count;
-            const int n = 32;
-            for (int i = 0; i <= n; i++) b.Add(Flat(360f * i / n, solid), c, new Vector2((float)i / n, 0.5f));
-            for (int i = 0; i < n; i++) b.Tri(centre, first + i, first + i + 1);
-            Band(b, n, 360f, solid, 1f, c, 1f, 0f);
+            Fan(b, 32, 360f, solid, c, c);
+            Band(b, 32, 360f, solid, 1f, c, 1f, 0f);
             return b.Build("FxDisc");
         });
 
@@ -105,11 +110,7 @@ namespace HoldTheGate
         public static Mesh FxSector(float degrees, Color c) => Cached("sector" + degrees + c, () =>
         {
             var b = new Builder();
-            int centre = b.Add(Vector3.zero, c, new Vector2(0.5f, 0f));
-            int first = b.V.Count;
-            const int n = 12;
-            for (int i = 0; i <= n; i++) b.Add(Flat(-degrees / 2f + degrees * i / n, 1f), Clear(c), new Vector2((float)i / n, 1f));
-            for (int i = 0; i < n; i++) b.Tri(centre, first + i, first + i + 1);
+            Fan(b, 12, degrees, 1f, c, Clear(c));
             return b.Build("FxSector");
         });
 
