@@ -148,8 +148,8 @@ namespace HoldTheGate
             // arrived in, even if the send changes it.
             MatchPhase was = _g.Match.Phase;
             _g.SendTestGift(name);
-            // Battle reports "sent", Over and Idle have their own queued texts, and any other
-            // phase gets the generic one. Only Idle passes the start key as the second argument;
+            // Playing reports "sent", Over and Waiting have their own queued texts, and any other
+            // phase gets the generic one. Only Waiting passes the start key as the second argument;
             // every other phase passes an empty string.
             Say(was == MatchPhase.Playing ? "page.gifts.sent"
                 : was == MatchPhase.Over ? "page.gifts.queuedOver"

@@ -122,7 +122,7 @@ namespace HoldTheGate
         public Vector2 ArrowTip(int i) => Arrow(i).tip;
 
         /// <summary>
-        /// For example, a live connection, a seen flag or any phase other than Idle each hides the
+        /// For example, a live connection, a seen flag or any phase other than Waiting each hides the
         /// pointers.
         /// </summary>
         public static bool ShouldShowFirstRun(bool connected, bool seen, MatchPhase phase)
@@ -263,7 +263,7 @@ namespace HoldTheGate
             }
 
             bool playing = phase == MatchPhase.Playing && _game != null && !_game.Paused;
-            // Resetting in Idle makes the next match show the compact card on its first playing
+            // Resetting in Waiting makes the next match show the compact card on its first playing
             // tick.
             if (phase == MatchPhase.Waiting) { _compactCd = 0f; _compactLeft = 0f; }
             if (playing)
@@ -279,7 +279,7 @@ namespace HoldTheGate
             bool compactGate = playing && _compactLeft > 0f && (!_ui.Portrait || FxDirector.I == null || !FxDirector.I.BannerVisible);
 
             bool seen = _host.Settings.Get<bool>("guide.seen");
-            // The guide counts as seen once the game has started and a match has left Idle, and
+            // The guide counts as seen once the game has started and a match has left Waiting, and
             // that choice is persisted in settings.
             if (!seen && seats && phase != MatchPhase.Waiting)
             {
@@ -291,7 +291,7 @@ namespace HoldTheGate
             // With no game object, the pointers never show.
             bool firstRun = ShouldShowFirstRun(live, seen, phase) && !dialog && _game != null;
 
-            // The full card belongs to Idle and RoundOver. It yields to the first-run pointers and
+            // The full card belongs to Waiting and Intermission. It yields to the first-run pointers and
             // to a running summary.
             bool full = !firstRun && !SummaryUp && _game != null && (phase == MatchPhase.Waiting || phase == MatchPhase.Intermission);
             bool hintGate = phase == MatchPhase.Waiting && _game != null && !dialog;
@@ -301,7 +301,7 @@ namespace HoldTheGate
 
             if (full) { if (_cardDirty || !_fullShown) { BuildFull(); _cardDirty = false; } }
             // This rebuild does not clear _cardDirty here; the flag is cleared after the prompt
-            // class is handled below. The full and compact gates need Idle or RoundOver versus
+            // class is handled below. The full and compact gates need Waiting or Intermission versus
             // Playing, so they never hold together.
             if (compactGate) { if (!_compactShown || _cardDirty) BuildCompact(); }
             // The label text is written only when the built string differs.
@@ -315,7 +315,7 @@ namespace HoldTheGate
             Set(HintLine, ref _hintShown, hintGate);
             Set(FirstRun, ref _firstShown, firstRun);
 
-            // The low-prompt class is on the HUD prompt exactly while the full card shows in Idle.
+            // The low-prompt class is on the HUD prompt exactly while the full card shows in Waiting.
             bool emphasise = full && phase == MatchPhase.Waiting;
             if (emphasise != _lowPrompt && _hud != null && _hud.Prompt != null)
             { _lowPrompt = emphasise; _hud.Prompt.EnableInClassList("htg-prompt--low", emphasise); }
@@ -558,7 +558,7 @@ namespace HoldTheGate
             var card = _ui.Hud.Summary.Q(null, "kit-summary__card");
             if (card == null) return;
             Match m = _game != null ? _game.Match : HtgGame.I != null ? HtgGame.I.Match : null;
-            // Idle right after a final match would mislabel; GameOver is the guard.
+            // Waiting right after a final match would mislabel; Over is the guard.
             bool final = m != null && m.Phase == MatchPhase.Over;
 
             // Removes elements with these names, if present, before a new box is added.

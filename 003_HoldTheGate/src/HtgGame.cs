@@ -41,8 +41,8 @@ namespace HoldTheGate
         public CharactersPage CharactersPage { get; private set; }
 
         /// <summary>
-        /// Only a missing match or the Idle phase counts as not started, so a Finished match is
-        /// still Started, which is why several checks below test Finished separately.
+        /// Only a missing match or the Waiting phase counts as not started, so a Over match is
+        /// still Started, which is why several checks below test Over separately.
         /// </summary>
         public bool Started => Match != null && Match.Phase != MatchPhase.Waiting;
         public bool Paused { get; private set; }
@@ -175,8 +175,8 @@ namespace HoldTheGate
 
         /// <summary>
         /// Gift rows and viewer settings apply at once. Roster changes apply at once only while
-        /// Idle. Anything else, including a roster change mid-match, applies now only during
-        /// RoundOver; otherwise it waits for ApplyRoundSettings at the next round end, start or
+        /// Waiting. Anything else, including a roster change mid-match, applies now only during
+        /// Intermission; otherwise it waits for ApplyRoundSettings at the next round end, start or
         /// reset.
         /// </summary>
         void OnSetting(string key)
@@ -203,7 +203,7 @@ namespace HoldTheGate
         }
 
         /// <summary>
-        /// Called on MatchEnd, StartOrRestart and ResetMatch, so config and roster edits reach the
+        /// Called on RoundEnded, StartOrRestart and ResetMatch, so config and roster edits reach the
         /// game only between rounds.
         /// </summary>
         void ApplyRoundSettings()
@@ -220,7 +220,7 @@ namespace HoldTheGate
         /// mapped row the fighter is summoned directly.</summary>
         public void GateStart()
         {
-            // Only a missing or Idle match gets past here; any other phase, including Finished or
+            // Only a missing or Waiting match gets past here; any other phase, including Over or
             // paused, leaves GateStart doing nothing.
             if (Started) return;
             StartOrRestart();   // idle, finished or paused: the gate round begins
@@ -276,7 +276,7 @@ namespace HoldTheGate
             // A focused text field blocks the key, so typing a space into a field never starts a
             // round.
             if (Game == null || Hotkeys.TextFieldFocused()) return false;
-            // Idle, paused and finished matches get through; only an unpaused round in play
+            // Waiting, paused and finished matches get through; only an unpaused round in play
             // returns false.
             if (Started && !Paused && Match.Phase != MatchPhase.Over) return false;   // a round in play: nothing
             StartOrRestart();
@@ -296,7 +296,7 @@ namespace HoldTheGate
             if (Paused) { SetPaused(false); return; }
             if (Started && Match.Phase != MatchPhase.Over) return;
             ApplyRoundSettings();
-            // Past the earlier return, Started here means Finished; a first match from Idle skips
+            // Past the earlier return, Started here means Over; a first match from Waiting skips
             // the reset.
             if (Started) Game.Reset();
             _host.NewMatch();
@@ -349,7 +349,7 @@ namespace HoldTheGate
         /// <summary>Whether the streamer paused, rather than the idle pause.</summary>
         public bool PausedByStreamer { get; private set; }
         /// <summary>
-        /// Returns false when there is no match or it is Finished. Resuming goes through SetPaused,
+        /// Returns false when there is no match or it is Over. Resuming goes through SetPaused,
         /// which also clears PausedByStreamer and idle time.
         /// </summary>
         public bool TogglePause()
@@ -425,7 +425,7 @@ namespace HoldTheGate
             FlushHint();
             FlushJoin();
             if (!Started) return;
-            // Idle time uses unscaled time and is not counted for a Finished match, while the step
+            // Idle time uses unscaled time and is not counted for a Over match, while the step
             // below uses scaled deltaTime.
             if (Match.Phase != MatchPhase.Over) { IdleSeconds += Time.unscaledDeltaTime; CheckIdle(); }
 
