@@ -425,7 +425,7 @@ namespace HoldTheGate
             FlushHint();
             FlushJoin();
             if (!Started) return;
-            // Idle time uses unscaled time and is not counted for a Over match, while the step
+            // Idle time uses unscaled time and is not counted for an Over match, while the step
             // below uses scaled deltaTime.
             if (Match.Phase != MatchPhase.Over) { IdleSeconds += Time.unscaledDeltaTime; CheckIdle(); }
 
