@@ -41,7 +41,7 @@ namespace HoldTheGate
         public CharactersPage CharactersPage { get; private set; }
 
         /// <summary>
-        /// Only a missing match or the Waiting phase counts as not started, so a Over match is
+        /// Only a missing match or the Waiting phase counts as not started, so an Over match is
         /// still Started, which is why several checks below test Over separately.
         /// </summary>
         public bool Started => Match != null && Match.Phase != MatchPhase.Waiting;
