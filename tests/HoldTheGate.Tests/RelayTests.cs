@@ -6,6 +6,7 @@ using BelreLio.Relay;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace HoldTheGate.Tests
@@ -34,6 +35,7 @@ namespace HoldTheGate.Tests
             using var relay = new RelayServer(UnityScene.FreePort());
             relay.Start();
             var host = Point(relay);
+            Assert.NotEqual("Address", KitUi.I.Root.Q<Label>("activate-url").text);
             var task = host.NewActivationClient().Activate(a => relay.Confirm(a.Code), CancellationToken.None);
             Assert.True(UnityScene.Until(() => task.IsCompleted));
             var key = task.Result.Key;
@@ -65,9 +67,11 @@ namespace HoldTheGate.Tests
             Keyboard.current.Tap(Key.Space);
             UnityScene.Frames(2);
 
+            int shown = ReactionProbe.Count;
             relay.Push(new JObject { ["type"] = "gift", ["user"] = new JObject { ["id"] = "u1", ["uniqueId"] = "ann", ["nickname"] = "Ann" },
                 ["gift"] = new JObject { ["name"] = "Rose", ["diamondCount"] = 1, ["repeatCount"] = 1 } });
             Assert.True(UnityScene.Until(() => HtgGame.I.Match.Arena.Fighters.Any(f => f.Owner == "u1" && f.Side == Side.Olympus)));
+            Assert.True(UnityScene.Until(() => ReactionProbe.Since(shown).Any(r => r.Kind == "toast" && r.Text.Contains(" ×1: "))));
         }
     }
 }
