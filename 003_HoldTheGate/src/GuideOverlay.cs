@@ -594,8 +594,10 @@ namespace HoldTheGate
                 col.Add(KitText.L(Up(SideName(side)), "htg-sum__side"));
                 col.Add(KitText.L(T("guide.summary.top"), "htg-sum__sub"));
                 (Viewer user, long points) pick = (null, 0);
+                // Chat joins are cleared when the round ends, before this runs; the kit's team (1
+                // Olympus, 2 Hades) still holds the side the viewer joined for the match.
                 if (game != null) foreach (var item in top)
-                    if (item.user != null && game.SideOf(SideKey(item.user)) == side) { pick = item; break; }
+                    if (item.user != null && SideAtEnd(game, item.user) == side) { pick = item; break; }
                 var row = KitText.E("htg-sum__row", null);
                 if (pick.user != null)
                 {
@@ -621,6 +623,11 @@ namespace HoldTheGate
         }
 
         static string SideKey(Viewer v) => string.IsNullOrEmpty(v.UserId) ? v.UniqueId : v.UserId;
+        static Side SideAtEnd(ArenaGame game, Viewer v)
+        {
+            var s = game.SideOf(SideKey(v));
+            return s != Side.None ? s : v.Team == 1 ? Side.Olympus : v.Team == 2 ? Side.Hades : Side.None;
+        }
         static string Roman(int level) => Numerals[Mathf.Clamp(level, 1, 7)];
         /// <summary>
         /// Rounds to two decimals and drops trailing zeros: 12.345 gives "12.35" and 3.0 gives "3".

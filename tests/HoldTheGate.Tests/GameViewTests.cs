@@ -1,5 +1,6 @@
 using System.Linq;
 using BelreLio.Kit;
+using BelreLio.Kit.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -96,6 +97,30 @@ namespace HoldTheGate.Tests
             Assert.True(Standing() < whole);
             Assert.True(env.CitadelAnchor(Side.Olympus).GetComponentsInChildren<Renderer>().Length == whole);
             Assert.True(hades.position.x > 0);   // Hades holds the east end, where the camera's fallback box is
+        }
+
+        [Fact]
+        public void SummaryNamesChatJoinedSupportersPerSideAtRoundAndMatchEnd()
+        {
+            UnityScene.StartGame();
+            var host = KitHost.I;
+            host.VirtualPaused = true;
+            host.Settings.Set("autoSpawn", false);
+            Keyboard.current.Tap(Key.Space);
+            string Top(string side) => KitUi.I.Hud.Summary.Q(null, "htg-sum__col--" + side).Q<Label>(null, "htg-sum__name").text;
+            for (int round = 0; HtgGame.I.Match.Phase != MatchPhase.Over; round++)
+            {
+                Assert.True(UnityScene.Until(() => HtgGame.I.Match.Phase == MatchPhase.Playing, 60));
+                foreach (var (id, team) in new[] { ("ann", "1"), ("bob", "2") })
+                {
+                    host.Route(new LiveEvent { Type = LiveEventType.Chat, UserId = id, UniqueId = id, Nickname = id, Comment = team });
+                    host.Board.Add(host.Viewers.Get(id), 10 + round);
+                }
+                HtgGame.I.Match.Arena.CitadelOf(Side.Hades).Hp = 0;
+                UnityScene.Frames(3);
+                Assert.Equal("ann", Top("olympus"));
+                Assert.Equal("bob", Top("hades"));
+            }
         }
     }
 }
