@@ -2,8 +2,8 @@
  * Does the engine's part for the game, and no more: loads the built assemblies into the Unity
  * stand-in, runs their [RuntimeInitializeOnLoadMethod] methods, then the frame loop at 60 frames a
  * second, passing typed keys to the stand-in keyboard (a capital letter or a shifted digit holds
- * shift). Ends after --frames N or --seconds N; --dev runs as a development build, so the kit's
- * server setting may point at this machine.
+ * shift). Ends after --frames N or --seconds N, or on Ctrl+C, and quits as the engine does; --dev
+ * runs as a development build, so the kit's server setting may point at this machine.
  */
 using System;
 using System.Diagnostics;
@@ -37,14 +37,17 @@ namespace HoldTheGate.Play
                 .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == typeof(GameObject).Assembly.GetName().Name))
                 .ToArray();
             PlayerLoop.Initialize(game);
+            bool stop = false;
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
             var clock = Stopwatch.StartNew();
-            for (long n = 0; n < frames && clock.Elapsed.TotalSeconds < seconds; n++)
+            for (long n = 0; !stop && n < frames && clock.Elapsed.TotalSeconds < seconds; n++)
             {
                 while (!Console.IsInputRedirected && Console.KeyAvailable) Type(Console.ReadKey(true));
                 PlayerLoop.Frame(FrameSeconds);
                 var wait = TimeSpan.FromSeconds((n + 1) * FrameSeconds) - clock.Elapsed;
                 if (wait > TimeSpan.Zero) Thread.Sleep(wait);
             }
+            Application.Quit();
             return 0;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the frame loop, time, logging, application paths and resources.
-// PlayerLoop is the stand-in's own entry point: a host runs Initialize once, then Frame per frame.
+// PlayerLoop is the stand-in's own entry point: a host runs Initialize once, then Frame per frame,
+// and Application.Quit when it ends.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +39,14 @@ namespace UnityEngine
             AfterUpdate?.Invoke();
             Object[] dead; lock (DestroyQueue) { dead = DestroyQueue.ToArray(); DestroyQueue.Clear(); }
             foreach (var o in dead) o.DestroyNow();
+        }
+
+        /// <summary>Quits as the engine does: OnApplicationQuit to every live behaviour, then every object is destroyed.</summary>
+        internal static void Quit()
+        {
+            foreach (var b in Behaviours()) Send(b, "OnApplicationQuit");
+            Object[] all; lock (Object.Live) all = Object.Live.ToArray();
+            foreach (var o in all) o.DestroyNow();
         }
 
         static List<MonoBehaviour> Behaviours()
@@ -135,7 +144,7 @@ namespace UnityEngine
             }
             set { _data = value; Directory.CreateDirectory(value); }
         }
-        public static void Quit() { }
+        public static void Quit() => PlayerLoop.Quit();
     }
 
     /// <summary>Reads the Resources folders copied beside the assemblies; null where nothing is found.</summary>

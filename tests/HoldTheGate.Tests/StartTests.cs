@@ -1,5 +1,6 @@
 using System.Linq;
 using BelreLio.Kit;
+using BelreLio.Kit.Core;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +21,21 @@ namespace HoldTheGate.Tests
             var g = HtgGame.I;
 
             Assert.True(g.Started);
+        }
+
+        [Fact]
+        public void QuitKeepsTheDayBoardForTheNextStart()
+        {
+            UnityScene.StartGame();
+            var host = KitHost.I;
+            host.Route(new LiveEvent { Type = LiveEventType.Chat, UserId = "ann", UniqueId = "ann", Nickname = "Ann", Comment = "hi" });
+            host.Board.Add(host.Viewers.Get("ann"), 50);
+            Application.Quit();
+            Assert.Null(KitHost.I);
+            Assert.Contains("ann", FilePersistence.Read(KitHost.DayBoardFile));
+
+            new GameObject("kit").AddComponent<KitHost>();
+            Assert.Equal(50, KitHost.I.Board.PointsOf(BoardScope.Day, "ann"));
         }
     }
 }
