@@ -1,9 +1,9 @@
 /*
  * Does the engine's part for the game, and no more: loads the built assemblies into the Unity
  * stand-in, runs their [RuntimeInitializeOnLoadMethod] methods, then the frame loop at 60 frames a
- * second, passing typed keys to the stand-in keyboard (a capital letter or a shifted digit holds
- * shift). Ends after --frames N or --seconds N, or on Ctrl+C, and quits as the engine does; --dev
- * runs as a development build, so the kit's server setting may point at this machine.
+ * second, passing typed keys and characters to the stand-in keyboard (a capital letter or a shifted
+ * digit holds shift). Ends after --frames N or --seconds N, or on Ctrl+C, and quits as the engine
+ * does; --dev runs as a development build, so the kit's server setting may point at this machine.
  */
 using System;
 using System.Diagnostics;
@@ -54,6 +54,7 @@ namespace HoldTheGate.Play
         static void Type(ConsoleKeyInfo k)
         {
             var kb = Keyboard.current;
+            if (!char.IsControl(k.KeyChar) && k.KeyChar != '\0') kb.Type(k.KeyChar);
             Key key = Key.None;
             int digit = ShiftedDigits.IndexOf(k.KeyChar);
             bool shift = (k.Modifiers & ConsoleModifiers.Shift) != 0 || char.IsUpper(k.KeyChar) || digit >= 0;
@@ -65,6 +66,9 @@ namespace HoldTheGate.Play
             else if (k.Key == ConsoleKey.Spacebar) key = Key.Space;
             else if (k.Key == ConsoleKey.Enter) key = Key.Enter;
             else if (k.Key == ConsoleKey.Tab) key = Key.Tab;
+            else if (k.Key == ConsoleKey.Backspace) key = Key.Backspace;
+            else if (k.Key == ConsoleKey.LeftArrow) key = Key.LeftArrow;
+            else if (k.Key == ConsoleKey.RightArrow) key = Key.RightArrow;
             if (key == Key.None) return;
             if (shift) kb.Press(Key.LeftShift);
             kb.Tap(key);

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the Input System's keyboard and mouse. A host presses keys with
-// Keyboard.Press/Release/Tap; presses take effect at the start of the next frame.
+// Keyboard.Press/Release/Tap and types text with Keyboard.Type; both take effect at the start of the
+// next frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -99,11 +100,16 @@ namespace UnityEngine.InputSystem
         public void Release(Key k) { lock (_queue) _queue.Add((k, false)); }
         /// <summary>Presses a key for one frame.</summary>
         public void Tap(Key k) { Press(k); Release(k); }
+        /// <summary>Types a character, as text input, in the next frame.</summary>
+        public void Type(char c) { lock (_queue) _text.Append(c); }
+        /// <summary>The characters typed this frame.</summary>
+        internal string Typed { get; private set; } = "";
+        readonly System.Text.StringBuilder _text = new System.Text.StringBuilder();
 
         void Apply()
         {
             List<(Key key, bool down)> q;
-            lock (_queue) { q = _queue.ToList(); _queue.Clear(); }
+            lock (_queue) { q = _queue.ToList(); _queue.Clear(); Typed = _text.ToString(); _text.Clear(); }
             var released = new List<KeyControl>();
             foreach (var (key, down) in q)
             {

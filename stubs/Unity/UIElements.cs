@@ -572,6 +572,7 @@ namespace UnityEngine.UIElements
             }
         }
         public virtual void SetValueWithoutNotify(T v) => _value = v;
+        public override string ToString() => (label ?? name) + ": " + value;
         protected BaseField() { }
         protected BaseField(string label) { this.label = label; }
     }
@@ -593,6 +594,9 @@ namespace UnityEngine.UIElements
             v ??= "";
             base.SetValueWithoutNotify(maxLength >= 0 && v.Length > maxLength ? v.Substring(0, maxLength) : v);
         }
+        // What the field shows: a password field masks its text.
+        internal string Shows(string v) => (label ?? name) + ": " + (isPasswordField ? new string('*', v.Length) : v);
+        public override string ToString() => Shows(value);
     }
     public class TextEdition { public string placeholder { get; set; } }
     public class Toggle : BaseField<bool>
@@ -690,23 +694,55 @@ namespace UnityEngine.UIElements
             }
         }
 
-        // Keyboard navigation as a runtime panel has it: Tab moves the focus to the next shown
-        // button (logged, since nothing is drawn), Enter clicks the focused one.
+        // Keyboard navigation as a runtime panel has it, logged since nothing is drawn: Tab (Shift+Tab
+        // back) moves the focus over the shown, enabled controls that take input, and a hidden
+        // control loses it. A focused text field takes typed characters and Backspace; a delayed one
+        // sets its value on Enter or when the focus leaves it. Enter clicks a button or flips a
+        // toggle; Left/Right step a slider or move a dropdown to the previous or next choice.
+        TextField _editing;
+        string _edit;
         void Update()
         {
             var kb = InputSystem.Keyboard.current;
             if (kb == null || _root == null) return;
             var focus = ((Panel)_root.panel).focusController;
-            if (kb[InputSystem.Key.Tab].wasPressedThisFrame)
+            var f = focus.focusedElement as VisualElement;
+            if (f != null && !Shown(f)) { f.Blur(); f = null; }
+            bool tab = kb[InputSystem.Key.Tab].wasPressedThisFrame, enter = kb[InputSystem.Key.Enter].wasPressedThisFrame;
+            if (f is TextField t)
             {
-                var buttons = _root.Self().OfType<Button>().Where(b => b.enabledInHierarchy && Shown(b)).ToList();
-                if (buttons.Count == 0) return;
-                var next = buttons[(buttons.IndexOf(focus.focusedElement as Button) + 1) % buttons.Count];
-                next.Focus();
-                Debug.Log("[UI] focus: " + (next.text.Length > 0 ? next.text : next.name));
+                if (t != _editing) { _editing = t; _edit = t.value; }
+                string was = _edit;
+                if (kb[InputSystem.Key.Backspace].wasPressedThisFrame && _edit.Length > 0) _edit = _edit.Substring(0, _edit.Length - 1);
+                _edit += kb.Typed;
+                if (t.maxLength >= 0 && _edit.Length > t.maxLength) _edit = _edit.Substring(0, t.maxLength);
+                if (_edit != was) Debug.Log("[UI] " + t.Shows(_edit));
+                if (!t.isDelayed || tab || enter) { t.value = _edit; _edit = t.value; }
             }
-            else if (kb[InputSystem.Key.Enter].wasPressedThisFrame && focus.focusedElement is Button f && Shown(f)) f.Click();
+            else _editing = null;
+            if (tab)
+            {
+                var all = _root.Self().Where(e => (e is Button || e is TextField || e is Toggle || e is Slider || e is SliderInt || e is DropdownField)
+                    && e.enabledInHierarchy && Shown(e)).ToList();
+                if (all.Count == 0) return;
+                int i = all.IndexOf(f);
+                if (i < 0) i = kb.shiftKey.isPressed ? 0 : all.Count - 1;
+                var next = all[(i + (kb.shiftKey.isPressed ? all.Count - 1 : 1)) % all.Count];
+                next.Focus();
+                Debug.Log("[UI] focus: " + Describe(next));
+                return;
+            }
+            int step = kb[InputSystem.Key.RightArrow].wasPressedThisFrame ? 1 : kb[InputSystem.Key.LeftArrow].wasPressedThisFrame ? -1 : 0;
+            if (enter && f is Button b) { b.Click(); return; }
+            if (enter && f is Toggle g) g.value = !g.value;
+            else if (step != 0 && f is Slider s) s.value += step * (s.highValue - s.lowValue) / 10f;
+            else if (step != 0 && f is SliderInt n) n.value += step;
+            else if (step != 0 && f is DropdownField d && d.choices.Count > 0) d.index = Math.Clamp(d.index + step, 0, d.choices.Count - 1);
+            else return;
+            Debug.Log("[UI] " + Describe(f));
         }
+
+        static string Describe(VisualElement e) => e is Button b ? (b.text.Length > 0 ? b.text : b.name) : e.ToString();
 
         static bool Shown(VisualElement e)
         {

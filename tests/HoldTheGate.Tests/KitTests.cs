@@ -47,6 +47,49 @@ namespace HoldTheGate.Tests
         }
 
         [Fact]
+        public void KeyboardReachesTextFieldsAndTogglesAndTheirSettingsPersist()
+        {
+            var ui = Kit();
+            var host = KitHost.I;
+            var kb = Keyboard.current;
+            var focus = ui.Document.rootVisualElement.panel.focusController;
+            ui.Settings.Open();
+            ui.Settings.ShowGroup("general");
+            UnityScene.Frames(1);
+            void TabTo(VisualElement target, bool back)
+            {
+                for (int i = 0; i < 200 && focus.focusedElement != target; i++)
+                {
+                    if (back) kb.Press(Key.LeftShift);
+                    kb.Tap(Key.Tab);
+                    if (back) kb.Release(Key.LeftShift);
+                    UnityScene.Frames(1);
+                }
+                Assert.Same(target, focus.focusedElement);
+            }
+
+            TabTo(ui.Settings.Controls["title"], back: true);
+            foreach (char c in "Gatex") kb.Type(c);
+            UnityScene.Frames(1);
+            kb.Tap(Key.Backspace);
+            UnityScene.Frames(1);
+            Assert.Equal("", host.Settings.Get<string>("title"));   // a delayed field waits for Enter
+            kb.Tap(Key.Enter);
+            UnityScene.Frames(1);
+            Assert.Equal("Gate", host.Settings.Get<string>("title"));
+
+            ui.Settings.ShowGroup("display");
+            UnityScene.Frames(1);
+            TabTo(ui.Settings.Controls["screenShake"], back: false);
+            kb.Tap(Key.Enter);
+            UnityScene.Frames(60);   // the save waits half a second after the last change
+            Assert.False(host.Settings.Get<bool>("screenShake"));
+            string saved = FilePersistence.Read(KitHost.SettingsFile);
+            Assert.Contains("\"title\":\"Gate\"", saved);
+            Assert.Contains("\"screenShake\":false", saved);
+        }
+
+        [Fact]
         public void KeysPageRebindsAndHotkeysFireTheNewKey()
         {
             var ui = Kit();
