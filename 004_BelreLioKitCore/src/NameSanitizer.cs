@@ -43,7 +43,8 @@ namespace BelreLio.Kit.Core
                 UnicodeCategory cat = CharUnicodeInfo.GetUnicodeCategory(c);
                 if (cat == UnicodeCategory.Control) continue; // NUL, bell, escape…
                 if (cat == UnicodeCategory.Format &&
-                    !(c == '\u200D' && i > 0 && char.IsLowSurrogate(raw[i - 1]) && i + 1 < raw.Length && char.IsHighSurrogate(raw[i + 1])))
+                    !(c == '\u200D' && i > 0 && (char.IsLowSurrogate(raw[i - 1]) || raw[i - 1] == '\uFE0F') && i + 1 < raw.Length
+                      && (char.IsHighSurrogate(raw[i + 1]) || CharUnicodeInfo.GetUnicodeCategory(raw[i + 1]) == UnicodeCategory.OtherSymbol)))
                     continue; // RTL override / zero-width — but keep the ZWJ that joins emoji
                 if (space) { sb.Append(' '); space = false; }
                 sb.Append(c);

@@ -228,8 +228,9 @@ namespace BelreLio.Kit.Core
         }
 
         /// <summary>
-        /// Stricter than ImportJson: an Int must be an integer token inside [Min, Max]. With Min 0
-        /// and Max 10, a saved 12 is rejected here and the default is used, not the clamped 10.
+        /// Stricter than ImportJson: an Int must be an integer token inside [Min, Max] (equal bounds
+        /// set no limit, as in Normalize). With Min 0 and Max 10, a saved 12 is rejected here and the
+        /// default is used, not the clamped 10.
         /// </summary>
         private static bool TryFromToken(SettingDef d, JToken t, out object v)
         {
@@ -242,14 +243,14 @@ namespace BelreLio.Kit.Core
                     case SettingKind.Int:
                         if (t.Type != JTokenType.Integer) return false;
                         long l = (long)t;
-                        if (l < d.Min || l > d.Max) return false;
+                        if (d.Max > d.Min && (l < d.Min || l > d.Max)) return false;
                         v = (int)l; return true;
                     case SettingKind.Float:
                         if (t.Type != JTokenType.Float && t.Type != JTokenType.Integer) return false;
                         double f = (double)t;
                         // NaN is rejected explicitly, because comparisons with NaN are always
                         // false and it would otherwise pass the range test.
-                        if (double.IsNaN(f) || f < d.Min || f > d.Max) return false;
+                        if (double.IsNaN(f) || (d.Max > d.Min && (f < d.Min || f > d.Max))) return false;
                         v = f; return true;
                     default: // Choice / Text / Color
                         if (t.Type != JTokenType.String) return false;

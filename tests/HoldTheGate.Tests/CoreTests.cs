@@ -190,6 +190,16 @@ namespace HoldTheGate.Tests
             Assert.Equal(10, st.Get<int>("volMusic"));
             st.LoadJson("{oops");
             Assert.Equal(50, st.Get<int>("volMusic"));
+
+            var free = new SettingsSchema();   // equal bounds: no limit, on load as in Set
+            free.Add(new SettingDef { Key = "n", Kind = SettingKind.Int, Default = 0 });
+            free.Add(new SettingDef { Key = "f", Kind = SettingKind.Float, Default = 0.0 });
+            var a = new SettingsStore(free);
+            a.Set("n", 7); a.Set("f", 2.5);
+            var b = new SettingsStore(free);
+            b.LoadJson(a.ToJson());
+            Assert.Equal(7, b.Get<int>("n"));
+            Assert.Equal(2.5, b.Get<double>("f"));
         }
 
         [Fact]
@@ -337,6 +347,8 @@ namespace HoldTheGate.Tests
             Assert.Equal("handle", NameSanitizer.Clean("\u200B", "handle"));
             Assert.Equal("?", NameSanitizer.Clean(null, ""));
             Assert.Equal("ab…", NameSanitizer.Clean("abc", null, 2));
+            Assert.Equal("\u2764\uFE0F\u200D\U0001F525", NameSanitizer.Clean("\u2764\uFE0F\u200D\U0001F525", "x"));
+            Assert.Equal("\U0001F468\u200D\u2764\uFE0F\u200D\U0001F468", NameSanitizer.Clean("\U0001F468\u200D\u2764\uFE0F\u200D\U0001F468", "x"));
         }
 
         [Fact]
