@@ -133,13 +133,13 @@ namespace HoldTheGate
             _likes[(int)side] += count;
             // Likes build up per side, and each full LikesPerFavor is spent as one batch. Every
             // batch restarts the timer at FavorSeconds rather than adding to it, and sets the same
-            // multiplier, so buffs never stack. With 300 per favor, 250 stored plus 400 new gives
+            // multiplier (1.0 with FavorSeconds 0, which Step would never reset), so buffs never stack. With 300 per favor, 250 stored plus 400 new gives
             // two batches, 50 carried over and still 15 s of buff.
             while (_likes[(int)side] >= _c.LikesPerFavor)
             {
                 _likes[(int)side] -= _c.LikesPerFavor;
                 _favorLeft[(int)side] = _c.FavorSeconds;
-                _m.SetDamageBuff(side, 1 + _c.FavorBuff);
+                _m.SetDamageBuff(side, _c.FavorSeconds > 0 ? 1 + _c.FavorBuff : 1.0);
             }
         }
 
@@ -173,7 +173,7 @@ namespace HoldTheGate
             // timer restart and multiplier are the same as in OnLikes.
             if (side == Side.None || _c.LikesPerFavor <= 0) return false;
             _favorLeft[(int)side] = _c.FavorSeconds;
-            _m.SetDamageBuff(side, 1 + _c.FavorBuff);
+            _m.SetDamageBuff(side, _c.FavorSeconds > 0 ? 1 + _c.FavorBuff : 1.0);
             return true;
         }
 

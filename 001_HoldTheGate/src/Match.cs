@@ -138,8 +138,8 @@ namespace HoldTheGate
             _buffO = _buffH = 1;
             _paused = false;
             Phase = MatchPhase.Waiting;
-            _events.Clear();
             NewRound();
+            _events.Clear();
         }
 
         private void Flush() { if (Arena != null) _events.AddRange(Arena.Drain()); }
