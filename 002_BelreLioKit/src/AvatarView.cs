@@ -35,6 +35,7 @@ namespace BelreLio.Kit
             // requests again.
             if (_for == v.UserId && Img.image != null) return;   // unchanged: no reload
             _for = v.UserId;
+            Img.image = null; KitText.Show(Initials, true);   // no earlier viewer's image while this one loads
             // Falls back to UniqueId when the display name is null.
             Initials.text = AvatarCache.Initials(v.Display ?? v.UniqueId);
             var id = v.UserId;

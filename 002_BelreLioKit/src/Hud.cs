@@ -503,8 +503,9 @@ namespace BelreLio.Kit
             // Math.Max avoids dividing by zero before any votes: tallies [3, 1] give bars of 75%
             // and 25%, tallies [0, 0] give two empty bars.
             int total = Math.Max(1, vote.Tally.Sum());
-            // Rows are only added here, one per option; Tally must have at least as many entries
-            // as Options.
+            // Rows are added here, one per option, and a vote with fewer options drops the rest;
+            // Tally must have at least as many entries as Options.
+            while (_voteRows.childCount > vote.Options.Count) _voteRows.RemoveAt(_voteRows.childCount - 1);
             while (_voteRows.childCount < vote.Options.Count)
             {
                 var r = KitText.E("kit-vote__row");
@@ -668,8 +669,9 @@ namespace BelreLio.Kit
                     // gift list, whose top of 420 would otherwise be cleared.
                     w.style.left = StyleKeyword.Null; w.style.right = StyleKeyword.Null; w.style.bottom = StyleKeyword.Null;
                     w.style.translate = StyleKeyword.Null;
-                    // The vote keeps the top of 80 set in the constructor.
+                    // The vote goes back to the top of 80 set in the constructor.
                     if (id != "vote") w.style.top = StyleKeyword.Null;
+                    else w.style.top = 80;
                 }
             }
             // The gift list is hidden in portrait.

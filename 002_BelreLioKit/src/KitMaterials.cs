@@ -85,8 +85,8 @@ namespace BelreLio.Kit {
                 var mats = r.sharedMaterials;
                 var outMats = new List<Material>();
                 foreach (var src in mats) {
-                    // Empty slots are dropped, so the new array can be shorter than the original.
-                    if (src == null) continue;
+                    // Empty slots stay empty, so each material keeps its submesh.
+                    if (src == null) { outMats.Add(null); continue; }
                     // Names are tried in order, and the first property present wins. White is used
                     // when none exists.
                     var color = Prop(src, Color.white, "_BaseColor", "baseColorFactor", "_Color");

@@ -56,13 +56,14 @@ namespace BelreLio.Kit
         {
             // Count - since is how many entries are new. For example, Count 600, since 590 and
             // _log.Count 512 give from 502 and the last ten entries. If more were reported than
-            // are kept, from clamps to 0.
-            var from = Math.Max(0, _log.Count - (Count - since));
+            // are kept, or the marker is above Count (taken before a Clear), from is 0.
+            var from = since > Count ? 0 : Math.Max(0, _log.Count - (Count - since));
             return _log.GetRange(from, _log.Count - from);
         }
 
         /// <summary>
-        /// Resets Count as well, so a marker taken before Clear no longer lines up.
+        /// Resets Count as well, so a marker taken before Clear no longer lines up; one above Count
+        /// gets every entry held.
         /// </summary>
         public static void Clear() { _log.Clear(); Count = 0; }
     }

@@ -414,6 +414,7 @@ namespace BelreLio.Kit
                         {
                             var f = c.Q<TextField>();
                             f?.SetValueWithoutNotify(s.Get<string>(key));
+                            if (ColorUtility.TryParseHtmlString(s.Get<string>(key), out Color col)) c.Q(null, "kit-swatch").style.backgroundColor = col;
                         }
                         break;
                 }

@@ -62,10 +62,15 @@ namespace BelreLio.Kit
 
             // The timeout is rounded up to whole seconds, with a minimum of 1: 1500 ms gives
             // 2499/1000 = 2, and 0 or negative values give 1.
-            req.timeout = Math.Max(1, (timeoutMs + 999) / 1000);
-            if (!string.IsNullOrEmpty(bearer))
-                req.SetRequestHeader("Authorization", "Bearer " + bearer);
-            req.SetRequestHeader("Accept", "application/json");
+            // A header value the request rejects resolves the same way as a failed build.
+            try
+            {
+                req.timeout = Math.Max(1, (timeoutMs + 999) / 1000);
+                if (!string.IsNullOrEmpty(bearer))
+                    req.SetRequestHeader("Authorization", "Bearer " + bearer);
+                req.SetRequestHeader("Accept", "application/json");
+            }
+            catch (Exception) { req.Dispose(); tcs.TrySetResult(new HttpResult(0, null, true)); return; }
 
             // The cancel callback may run on any thread, so the abort is marshalled to the main
             // thread; whichever of TrySetCanceled and the completed handler's TrySetResult comes

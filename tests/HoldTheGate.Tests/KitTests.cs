@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,26 +16,36 @@ namespace HoldTheGate.Tests
     public class KitTests
     {
         /// <summary>A host with the kit's UI beside it, as the start builds it but without the game.</summary>
-        static KitUi Kit()
+        static KitUi Kit(bool tint = false)
         {
             UnityScene.Fresh();
             var go = new GameObject("kit");
             go.SetActive(false);
             go.AddComponent<KitHost>();
+            if (tint) go.AddComponent<TintSetting>();
             go.AddComponent<KitUi>();
             go.SetActive(true);
             UnityScene.Frames(2);
             return KitUi.I;
         }
 
+        /// <summary>A game's colour setting, registered as a game's settings provider does.</summary>
+        sealed class TintSetting : MonoBehaviour, IGameSettingsProvider
+        {
+            public void Register(BelreLio.Kit.Core.SettingsSchema s) => s.Add(new BelreLio.Kit.Core.SettingDef
+            { Key = "tint", LabelKey = "tint", Group = "display", Kind = BelreLio.Kit.Core.SettingKind.Color, Default = "#FF0000" });
+        }
+
         [Fact]
         public void SettingsPanelChangesExportsAndImports()
         {
-            var ui = Kit();
+            var ui = Kit(tint: true);
             var host = KitHost.I;
             ui.Settings.Open();
             ((Toggle)ui.Settings.Controls["screenShake"]).value = false;
             Assert.False(host.Settings.Get<bool>("screenShake"));
+            host.Settings.Set("tint", "#00FF00");   // a change from the store repaints the swatch
+            Assert.Equal(Color.green, ui.Settings.Controls["tint"].Q(null, "kit-swatch").style.backgroundColor.value);
 
             ui.Settings.Root.Q<Button>("settings-export").Click();
             Assert.True(File.Exists(SettingsPanel.ExportPath));
@@ -165,6 +176,13 @@ namespace HoldTheGate.Tests
             fresh.Get("u1", $"http://localhost:{port}/a.png", t => again = t);
             Assert.NotNull(again);   // from the disk copy, with the server gone
             Assert.False(fresh.IsPlaceholder(again));
+
+            var view = new AvatarView();
+            view.Set(new BelreLio.Kit.Core.Viewer { UserId = "u1", AvatarUrl = $"http://localhost:{port}/a.png" }, fresh);
+            Assert.NotNull(view.Img.image);
+            view.Set(new BelreLio.Kit.Core.Viewer { UserId = "u2", Display = "Bo", AvatarUrl = $"http://localhost:{port}/b.png" }, fresh);
+            Assert.Null(view.Img.image);   // the earlier viewer's image is gone while this one loads
+            Assert.True(view.Initials.Shown());
         }
 
         [Fact]
@@ -179,8 +197,46 @@ namespace HoldTheGate.Tests
             go.SetActive(true);
             for (int i = 0; i < 5; i++) fx.Play(1, Vector3.zero, "v" + i, "Rose");
             Assert.Equal(3, fx.ActiveCount);
+            int mark = ReactionProbe.Count;
+            ReactionProbe.Clear();
+            fx.Play(1, Vector3.zero, "v5", "Rose");
+            Assert.Single(ReactionProbe.Since(mark));   // a marker from before Clear
             UnityScene.Frames(600);
             Assert.Equal(0, fx.ActiveCount);   // each effect ends after its life
+        }
+
+        [Fact]
+        public void VoteShowsOneRowPerOptionOfTheOpenVote()
+        {
+            var ui = Kit();
+            KitHost.I.StartVote(new[] { "a", "b", "c" }, 30);
+            ui.Hud.RefreshVote();
+            KitHost.I.StartVote(new[] { "x", "y" }, 30);
+            ui.Hud.RefreshVote();
+            Assert.Equal(new[] { "1. x", "2. y" }, ui.Hud.Vote.Query<Label>(null, "kit-vote__label").ToList().Select(l => l.text));
+        }
+
+        [Fact]
+        public void PhoneFrameFitsAPortraitSourceAndToonKeepsMaterialSlots()
+        {
+            UnityScene.Fresh();
+            var src = new Texture2D(300, 400);   // 3:4, less tall than the 9:16 frame
+            var red = new Color32[300 * 400];
+            Array.Fill(red, new Color32(255, 0, 0, 255));
+            src.SetPixels32(red);
+            var frame = BelreLio.Kit.Gates.GateCapture.Phone(src);
+            Assert.Equal(Color.black, frame.GetPixel(180, 10));   // bars above and below
+            Assert.Equal(Color.red, frame.GetPixel(0, 320));       // the whole width shows
+
+            var go = new GameObject("body");
+            var r = go.AddComponent<MeshRenderer>();
+            var blue = new Material((Shader)null);
+            blue.SetColor("_BaseColor", Color.blue);
+            r.sharedMaterials = new[] { null, blue };
+            BelreLio.Kit.KitMaterials.ApplyToon(go);
+            Assert.Equal(3, r.sharedMaterials.Length);
+            Assert.Null(r.sharedMaterials[0]);
+            Assert.Equal(Color.blue, r.sharedMaterials[1].GetColor("_BaseColor"));
         }
 
         [Fact]

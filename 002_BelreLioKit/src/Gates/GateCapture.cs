@@ -70,15 +70,15 @@ namespace BelreLio.Kit.Gates
         }
 
         // Portrait presentation frame w×h: the source is scaled to fit (by width, or by height when
-        // the source is portrait) and centred on black bars.
+        // the source is taller than the frame) and centred on black bars.
         public static Texture2D Phone(Texture2D src, int w = 360, int h = 640)
         {
             // Fit by width first: a 1920×1080 source at w 360 gives height 202.5, which
             // Mathf.RoundToInt rounds to even as 202.
             var inner = RenderTexture.GetTemporary(w, Mathf.Max(1, Mathf.RoundToInt((float)(w * src.height) / src.width)));
-            // Only a source taller than it is wide switches to fit by height: 1080×1920 at h 640
-            // gives width 360. A square source stays on the width path.
-            if (src.height > src.width) { RenderTexture.ReleaseTemporary(inner); inner = RenderTexture.GetTemporary(Mathf.RoundToInt((float)(h * src.width) / src.height), h); }
+            // Only a source taller than the frame's shape switches to fit by height: 1080×2400 at
+            // h 640 gives width 288. A square, 3:4 or 9:16 source stays on the width path.
+            if ((long)src.height * w > (long)src.width * h) { RenderTexture.ReleaseTemporary(inner); inner = RenderTexture.GetTemporary(Mathf.RoundToInt((float)(h * src.width) / src.height), h); }
             // Blit scales the source on the GPU into the temporary target.
             Graphics.Blit(src, inner);
             var small = Read(inner); RenderTexture.ReleaseTemporary(inner);
