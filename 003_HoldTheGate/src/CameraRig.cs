@@ -590,6 +590,7 @@ namespace HoldTheGate
             // Begin comes before cineLeft is cleared, so the blend runs from the cinematic pose
             // back to the mode's pose.
             Begin();
+            blendSeconds = BlendSeconds;
             cineLeft = 0f;
             cineHero = false;
             cineStrike = false;

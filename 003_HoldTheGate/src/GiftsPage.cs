@@ -296,13 +296,14 @@ namespace HoldTheGate
                 none.AddToClassList("htg-page__none");
                 _list.Add(none);
             }
-            for (int i = 0; i < rows.Count; i++)
+            for (int i = 0, n = 0; i < rows.Count; i++)
             {
                 var r = rows[i];
                 if (r == null) continue;
                 string gift = r.Gift;
-                // Copy of i for the closures. Click handlers use this build-time position.
-                int at = i;
+                // The row's build-time position among the non-null rows, the copy that the edit
+                // methods index; click handlers use it.
+                int at = n++;
                 // The catalogue entry may be missing. The coin tooltip is set only when one is
                 // found.
                 var info = GiftCatalog.Default.Find(gift);

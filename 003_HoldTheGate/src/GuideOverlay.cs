@@ -562,7 +562,7 @@ namespace HoldTheGate
             bool final = m != null && m.Phase == MatchPhase.Over;
 
             // Removes elements with these names, if present, before a new box is added.
-            foreach (string name in new[] { "summary-mvp", "summary-rows" }) card.Q(name)?.RemoveFromHierarchy();
+            foreach (string name in new[] { "summary-mvp", "summary-rows", "summary-guide" }) card.Q(name)?.RemoveFromHierarchy();
             var winner = card.Q<Label>(null, "kit-summary__winner");
             var title = card.Q<Label>(null, "kit-summary__title");
             // Only a final match rewrites the title and the winner line; a draw uses the

@@ -1249,9 +1249,9 @@ namespace HoldTheGate
                     }
 
                     var (v, pts) = _sideTop[r];
-                    if (br.User != v.UserId)
+                    if (br.User != SideKey(v))
                     {
-                        br.User = v.UserId;
+                        br.User = SideKey(v);
                         br.Name.text = KitText.NoUrl(v.Display);
                         br.Avatar.Set(v, _host.Avatars);
                     }
@@ -1389,7 +1389,7 @@ namespace HoldTheGate
                 var gm = v.IsBot || g == null || g.Gifts == null ? null : g.Gifts.Match(e.GiftName);
                 int d = e.Diamonds > 0 ? e.Diamonds : e.TotalDiamonds;
                 lvl = gm != null ? gm.Level : TierTable.Default.TierOf(d);
-                side = gm != null ? gm.Side : (g != null && g.Game != null ? g.Game.SideOf(v.UserId) : Side.None);
+                side = gm != null ? gm.Side : (g != null && g.Game != null ? g.Game.SideOf(SideKey(v)) : Side.None);
             }
 
             bool big = lvl >= BigGiftLevel;

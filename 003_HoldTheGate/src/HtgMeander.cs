@@ -51,7 +51,7 @@ namespace HoldTheGate
 
             pen.BeginPath();
             //belt rule under the meander
-            float rule = 6.5f * p;
+            float rule = r.yMin + 6.5f * p;
             pen.MoveTo(new Vector2(r.xMin, rule));
             pen.LineTo(new Vector2(r.xMax, rule));
 
@@ -62,9 +62,9 @@ namespace HoldTheGate
             for (int i = 0; i < reps; i++)
             {
                 float ox = x0 + i * pitch;
-                pen.MoveTo(new Vector2(ox + (Key[0].x + 0.5f) * p, (Key[0].y + 0.5f) * p));
+                pen.MoveTo(new Vector2(ox + (Key[0].x + 0.5f) * p, r.yMin + (Key[0].y + 0.5f) * p));
                 for (int k = 1; k < Key.Length; k++)
-                    pen.LineTo(new Vector2(ox + (Key[k].x + 0.5f) * p, (Key[k].y + 0.5f) * p));
+                    pen.LineTo(new Vector2(ox + (Key[k].x + 0.5f) * p, r.yMin + (Key[k].y + 0.5f) * p));
             }
             pen.Stroke();
         }

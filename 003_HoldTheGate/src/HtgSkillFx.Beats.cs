@@ -537,7 +537,7 @@ namespace HoldTheGate
       _fx.RemoveAt(i);
       if (fx.Budgeted) Budget.End();
       if (fx.WindupId != 0 && _windups.TryGetValue(fx.WindupId, out var w) && w == fx) _windups.Remove(fx.WindupId);
-      if (fx.Light != null) LightCount--;
+      if (!ReferenceEquals(fx.Light, null)) LightCount--;   // counted even when destroyed with its root
       for (int p = 0; p < fx.Parts.Count; p++)
         if (fx.Parts[p].Own != null) UnityEngine.Object.Destroy(fx.Parts[p].Own);
       // Deactivated first so it disappears this frame, since Destroy only takes effect at the end

@@ -53,6 +53,10 @@ namespace HoldTheGate
             Renderer[] rs = GetComponentsInChildren<Renderer>(true);
             if (rs.Length > 0)
             {
+                // The root is squared to the world while measuring, so the world bounds lie along
+                // its own axes at any yaw.
+                Quaternion turned = transform.rotation;
+                transform.rotation = Quaternion.identity;
                 Bounds b = rs[0].bounds;
                 foreach (Renderer r in rs) b.Encapsulate(r.bounds);
                 // The combined renderer bounds are turned into the root's frame and divided by its
@@ -60,6 +64,7 @@ namespace HoldTheGate
                 Vector3 q = Quaternion.Inverse(transform.rotation) * b.extents;
                 _halfX = Mathf.Abs(q.x) / Mathf.Max(0.0001f, transform.lossyScale.x);
                 _halfZ = Mathf.Abs(q.z) / Mathf.Max(0.0001f, transform.lossyScale.z);
+                transform.rotation = turned;
             }
             // A random start phase keeps neighbouring figures from swaying in step.
             _phase = UnityEngine.Random.value * 10f;

@@ -145,13 +145,13 @@ namespace HoldTheGate
         /// <summary>The drum gives every season loop its launch pad: a sine
         /// thump diving 130→48 Hz over 0.18 s with a 25 % noise click under a
         /// 1 ms attack — life at the downbeat, body on the floor.</summary>
-        static void DrumInto(float[] d, int at, float gain, float pitch = 1f)
+        static void DrumInto(float[] d, int at, float gain, float pitch = 1f, bool loop = false)
         {
             float ph = 0;
-            // The hit is 0.45 s (19845 samples) long and is cut off at the buffer end. Writes add,
-            // so overlapping hits and other layers sum.
+            // The hit is 0.45 s (19845 samples) long and is cut off at the buffer end, or in a loop
+            // wraps to its start. Writes add, so overlapping hits and other layers sum.
             int n = (int)(0.45 * Rate);
-            for (int i = 0; i < n && at + i < d.Length; i++)
+            for (int i = 0; i < n && (loop || at + i < d.Length); i++)
             {
                 float t = i / (float)Rate;
                 // Pitch scales the whole sweep; pitch 0.5 dives 65→24 Hz. After 0.18 s the
@@ -160,7 +160,7 @@ namespace HoldTheGate
                 // Phase is accumulated per sample rather than computed as f·t, so the changing
                 // frequency never makes the waveform jump.
                 ph += f / Rate;
-                d[at + i] += gain * (Mathf.Sin(ph * 2f * Mathf.PI) * Env(t, 0.002f, 0.16f) + Noise() * 0.25f * Env(t, 0.001f, 0.02f));
+                d[(at + i) % d.Length] += gain * (Mathf.Sin(ph * 2f * Mathf.PI) * Env(t, 0.002f, 0.16f) + Noise() * 0.25f * Env(t, 0.001f, 0.02f));
             }
         }
 
@@ -436,13 +436,13 @@ namespace HoldTheGate
                 bool onBeat = (i % 2) == 0;
                 // Steps 0, 8, 16 and 24 open a bar and hit at full gain; the other beats hit at
                 // 0.65.
-                if (onBeat) DrumInto(d, at, i % 8 == 0 ? 1f : 0.65f);
+                if (onBeat) DrumInto(d, at, i % 8 == 0 ? 1f : 0.65f, loop: true);
                 if (mood != HtgAudio.Music.Battle && !onBeat)
-                    DrumInto(d, at, 0.45f, 1.3f); // the off-beat drum says tss, not boom
+                    DrumInto(d, at, 0.45f, 1.3f, loop: true); // the off-beat drum says tss, not boom
                 // Peril adds a higher tick a quarter beat after steps 3, 7, …, which is 1.75 and
                 // 3.75 beats into each bar.
                 if (mood == HtgAudio.Music.Peril && (i % 4) == 3)
-                    DrumInto(d, at + (int)(beat / 4f * Rate), 0.5f, 1.6f);
+                    DrumInto(d, at + (int)(beat / 4f * Rate), 0.5f, 1.6f, loop: true);
 
                 // The eight-note line spans one bar of eight half beats and repeats every bar.
                 // Peril lifts it two semitones, so MIDI 38 becomes 40.

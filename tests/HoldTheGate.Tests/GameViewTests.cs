@@ -82,6 +82,48 @@ namespace HoldTheGate.Tests
         }
 
         [Fact]
+        public void SwayLiftsAYawedFigureAsItDoesAStraightOne()
+        {
+            UnityScene.Fresh();
+            HtgSway Figure(float yaw)
+            {
+                var root = new GameObject("figure");
+                root.SetActive(false);
+                root.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+                var body = new GameObject("body").transform;
+                body.SetParent(root.transform, false);
+                foreach (float x in new[] { -1f, 1f })
+                {
+                    var foot = new GameObject("foot");
+                    foot.AddComponent<MeshRenderer>();
+                    foot.transform.SetParent(body, false);
+                    foot.transform.localPosition = new Vector3(x, 0f, 0f);
+                }
+                var sway = root.AddComponent<HtgSway>();
+                Random.InitState(7);   // the same start phase for both
+                root.SetActive(true);
+                return sway;
+            }
+            var straight = Figure(0f);
+            var yawed = Figure(45f);
+            UnityScene.Frames(30);
+            Assert.True(straight.Body.localPosition.y > 0.001f);
+            Assert.Equal(straight.Body.localPosition.y, yawed.Body.localPosition.y, 4);
+        }
+
+        [Fact]
+        public void StrikeLightIsFreedWhenItsEffectIsDestroyed()
+        {
+            UnityScene.StartGame();
+            var view = Object.FindAnyObjectByType<ArenaView>();
+            var root = SkillFx.Play(new ArenaEvent { Type = ArenaEventType.Strike, Kind = "wrath", Radius = 6 }, view);
+            Assert.Equal(1, view.Fx.LightCount);
+            Object.Destroy(root);
+            UnityScene.Frames(2);
+            Assert.Equal(0, view.Fx.LightCount);
+        }
+
+        [Fact]
         public void EnvironmentShowsCitadelDamageAndTheCameraKeepsOutOfIt()
         {
             UnityScene.StartGame();
