@@ -133,8 +133,9 @@ namespace HoldTheGate
             _likes[(int)side] += count;
             // Likes build up per side, and each full LikesPerFavor is spent as one batch. Every
             // batch restarts the timer at FavorSeconds rather than adding to it, and sets the same
-            // multiplier (1.0 with FavorSeconds 0, which Step would never reset), so buffs never stack. With 300 per favor, 250 stored plus 400 new gives
-            // two batches, 50 carried over and still 15 s of buff.
+            // multiplier (1.0 with FavorSeconds 0, which Step would never reset), so buffs never
+            // stack. With 300 per favor, 250 stored plus 400 new gives two batches, 50 carried over
+            // and still 15 s of buff.
             while (_likes[(int)side] >= _c.LikesPerFavor)
             {
                 _likes[(int)side] -= _c.LikesPerFavor;

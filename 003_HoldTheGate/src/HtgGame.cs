@@ -634,7 +634,7 @@ namespace HoldTheGate
             // viewer's current side. Hades lands at x between 24 and 28, Olympus between -28 and
             // -24, no side near 0, with z within ±6.
             Side side = r != null && r.Side != Side.None ? r.Side : Gifts?.Match(e?.GiftName)?.Side ?? Side.None;
-            if (side == Side.None && Game != null && v != null) side = Game.SideOf(string.IsNullOrEmpty(v.UserId) ? v.UniqueId : v.UserId);
+            if (side == Side.None && Game != null && user != null) side = Game.SideOf(user);
             float x = side == Side.Hades ? 26f : side == Side.Olympus ? -26f : 0f;
             return ArenaView.ToWorld(x + UnityEngine.Random.Range(-2f, 2f), UnityEngine.Random.Range(-6f, 6f));
         }

@@ -5,6 +5,8 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using BelreLio.Kit;
+using BelreLio.Kit.Core;
+using BelreLio.Kit.Gates;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -32,8 +34,8 @@ namespace HoldTheGate.Tests
         /// <summary>A game's colour setting, registered as a game's settings provider does.</summary>
         sealed class TintSetting : MonoBehaviour, IGameSettingsProvider
         {
-            public void Register(BelreLio.Kit.Core.SettingsSchema s) => s.Add(new BelreLio.Kit.Core.SettingDef
-            { Key = "tint", LabelKey = "tint", Group = "display", Kind = BelreLio.Kit.Core.SettingKind.Color, Default = "#FF0000" });
+            public void Register(SettingsSchema s) => s.Add(new SettingDef
+            { Key = "tint", LabelKey = "tint", Group = "display", Kind = SettingKind.Color, Default = "#FF0000" });
         }
 
         [Fact]
@@ -178,9 +180,9 @@ namespace HoldTheGate.Tests
             Assert.False(fresh.IsPlaceholder(again));
 
             var view = new AvatarView();
-            view.Set(new BelreLio.Kit.Core.Viewer { UserId = "u1", AvatarUrl = $"http://localhost:{port}/a.png" }, fresh);
+            view.Set(new Viewer { UserId = "u1", AvatarUrl = $"http://localhost:{port}/a.png" }, fresh);
             Assert.NotNull(view.Img.image);
-            view.Set(new BelreLio.Kit.Core.Viewer { UserId = "u2", Display = "Bo", AvatarUrl = $"http://localhost:{port}/b.png" }, fresh);
+            view.Set(new Viewer { UserId = "u2", Display = "Bo", AvatarUrl = $"http://localhost:{port}/b.png" }, fresh);
             Assert.Null(view.Img.image);   // the earlier viewer's image is gone while this one loads
             Assert.True(view.Initials.Shown());
         }
@@ -224,7 +226,7 @@ namespace HoldTheGate.Tests
             var red = new Color32[300 * 400];
             Array.Fill(red, new Color32(255, 0, 0, 255));
             src.SetPixels32(red);
-            var frame = BelreLio.Kit.Gates.GateCapture.Phone(src);
+            var frame = GateCapture.Phone(src);
             Assert.Equal(Color.black, frame.GetPixel(180, 10));   // bars above and below
             Assert.Equal(Color.red, frame.GetPixel(0, 320));       // the whole width shows
 
@@ -233,7 +235,7 @@ namespace HoldTheGate.Tests
             var blue = new Material((Shader)null);
             blue.SetColor("_BaseColor", Color.blue);
             r.sharedMaterials = new[] { null, blue };
-            BelreLio.Kit.KitMaterials.ApplyToon(go);
+            KitMaterials.ApplyToon(go);
             Assert.Equal(3, r.sharedMaterials.Length);
             Assert.Null(r.sharedMaterials[0]);
             Assert.Equal(Color.blue, r.sharedMaterials[1].GetColor("_BaseColor"));
