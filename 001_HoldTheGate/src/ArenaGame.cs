@@ -266,7 +266,7 @@ namespace HoldTheGate
             {
                 if (!f.Alive || f.Side != side) continue;
                 if (user != null && f.Owner != user) continue;
-                if (f.DpsMul >= EmpowerMax - 1e-9) continue; // 強化が上限。
+                if (f.DpsMul >= EmpowerMax - 1e-9) continue; // already at the empower cap
                 if (pick == null || f.Level > pick.Level || (f.Level == pick.Level && (f.Hp > pick.Hp || (f.Hp == pick.Hp && f.Id < pick.Id))))
                     pick = f;
             }
@@ -287,7 +287,7 @@ namespace HoldTheGate
             // so level 7 gives 1.4% and 280.
             if (best == null)
             {
-                // 強化できる兵が居ない——こちらの城を癒す。
+                // No fighter can be empowered: heal the own citadel instead.
                 a.Bless(side, user, a.CitadelOf(side).MaxHp * BlessHealPerLevel * level, BlessScorePerLevel * level);
                 return GiftOutcome.Blessed;
             }

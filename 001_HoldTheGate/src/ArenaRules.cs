@@ -152,7 +152,7 @@ namespace HoldTheGate
                 // Attack and skill set the level that the following Hit events are credited to.
                 // AutoOwner actions set 0, which keeps their hits from being counted.
                 case ArenaEventType.Skill:   _ctxLevel = e.Owner == AutoOwner ? 0 : e.Level; break;
-                case ArenaEventType.Strike:  _ctxLevel = 0; break; // 一発は視聴者の手。兵のダメージに数えない
+                case ArenaEventType.Strike:  _ctxLevel = 0; break; // a strike is a viewer's doing, not fighter damage
                 case ArenaEventType.Hit:
                     // Damage-over-time hits always go to level 6, whatever the context.
                     if (e.Kind == "dot") Add(6, e.Amount);
@@ -174,7 +174,7 @@ namespace HoldTheGate
             var winner = m.Phase == MatchPhase.Over ? (int)m.RoundWinner : 0;
             var s = new MatchSummary { Winner = winner, HadComeback = _comeback, MaxLeadSwing = _maxO + _maxH,
                                        HitsByTier = new Dictionary<int, int>(_hits) };
-            // 生成した本数で割る。`auto` は含めない。
+            // Divided by the number spawned, `auto` excluded.
             foreach (var k in _spawns) s.ImpactByTier[k.Key] = (_damage.TryGetValue(k.Key, out var d) ? d : 0) / k.Value;
             return s;
         }

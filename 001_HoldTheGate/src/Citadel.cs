@@ -11,7 +11,7 @@ namespace HoldTheGate
         public Side Side;
         public double X, Z;
         public double Hp, MaxHp;
-        public double ShieldHp;     // シェアのご褒美。一時的
+        public double ShieldHp;     // a share's reward, temporary
         public double ShieldLeft;
         /// <summary>
         /// Returns 0 when MaxHp is not positive, so an unset citadel never divides by zero.

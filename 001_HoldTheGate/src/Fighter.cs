@@ -8,7 +8,7 @@ namespace HoldTheGate
         public int Id;
         public Side Side;
         public int Level;
-        public string Owner;        // 呼んだ人
+        public string Owner;        // who summoned it
 
         public double X, Z, Hp, Shield, Stun;
         public bool Alive = true;

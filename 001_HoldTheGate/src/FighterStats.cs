@@ -7,7 +7,7 @@ namespace HoldTheGate
     {
         public double Hp, Armor, Shield, ShieldRegen;
         public double Attack, AttackInterval, Range;
-        /// <summary>移動速度（単位/秒）。</summary>
+        /// <summary>Movement speed (units per second).</summary>
         public double Speed;
         public double SkillPower, SkillRadius, SkillCooldown;
         /// <summary>

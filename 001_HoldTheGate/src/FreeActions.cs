@@ -14,14 +14,14 @@ namespace HoldTheGate
 {
     public sealed class FreeConfig
     {
-        /// <summary>一発 → 相手の一番密集した集まり。</summary>
+        /// <summary>One bolt → the enemy's densest cluster.</summary>
         public double CommentCooldown = 10;
         public double CommentDamage = 120;
         public double BoltRadius = 3;
 
-        /// <summary>いいねいくつで 1 回。</summary>
+        /// <summary>How many likes make one favor.</summary>
         public int LikesPerFavor = 300;
-        /// <summary>1 回分。</summary>
+        /// <summary>One favor's worth.</summary>
         public double FavorBuff = 0.20;
         public double FavorSeconds = 15;
 
@@ -148,7 +148,7 @@ namespace HoldTheGate
         {
             // Each user can trigger this only once until Reset.
             if (side == Side.None || _followed.Contains(user)) return false;
-            // 出せなければ記録しない——次の機会は残す
+            // Not recorded when nothing could be fielded, so the next chance remains.
             if (!ArenaGame.SpawnOrBoost(_m.Arena, user, side, _c.FollowLevel)) return false;
             _followed.Add(user);
             return true;
@@ -167,7 +167,7 @@ namespace HoldTheGate
             return true;
         }
 
-        /// <summary>配信側のゲームパッド。<br/>いいね1回分をそのまま渡す。</summary>
+        /// <summary>The streamer's gamepad.<br/>Grants one favor's worth of likes directly.</summary>
         public bool Favor(Side side)
         {
             // Grants one favor batch directly and leaves the stored like count unchanged. The
@@ -178,7 +178,7 @@ namespace HoldTheGate
             return true;
         }
 
-        /// <summary>配信側のゲームパッド。<br/>シェアと同じ回復。</summary>
+        /// <summary>The streamer's gamepad.<br/>The same heal as a share.</summary>
         public bool Heal(Side side, double now)
         {
             if (side == Side.None) return false;
