@@ -156,7 +156,7 @@ namespace HoldTheGate
             // Side.None and a full side both return −1 without consuming any random numbers.
             if (s == Side.None || Count(s) >= _c.UnitCapPerSide) return -1;
             // Out-of-range levels are clamped, so 0 becomes 1 and 9 becomes 7.
-            level = Math.Max(1, Math.Min(7, level));
+            level = Math.Max(1, Math.Min(Roster.Levels, level));
             var stats = _roster.Get(s, level).Clone();
             var cit = CitadelOf(s);
             // Olympus sits at −34 and steps in the + direction, Hades at +34 steps in −, so both
@@ -394,7 +394,7 @@ namespace HoldTheGate
             if (recast) _events[_events.Count - 1].IsRecast = true;
             // Holds the caster by reference, so a caster retired or removed before landing is
             // still seen as dead and cancels.
-            _pending.Add(new Pending { C = c, Def = def, X = cx, Z = cz, At = _now + SkillWindupSeconds, Anchor = anchor, Recast = recast });
+            _pending.Add(new Pending { Caster = c, Def = def, X = cx, Z = cz, At = _now + SkillWindupSeconds, Anchor = anchor, Recast = recast });
         }
 
         /// <summary>Lands wound-up skills that are due; a dead or stunned caster loses its
@@ -406,7 +406,7 @@ namespace HoldTheGate
                 var p = _pending[i];
                 // Cancellation is checked before the due time, so a stun at any point during the
                 // wind-up cancels on the next Step.
-                bool cancelled = !p.C.Alive || p.C.Stun > 0;
+                bool cancelled = !p.Caster.Alive || p.Caster.Stun > 0;
                 // The 1e-9 tolerance lets a skill land on the tick whose summed dt reaches its due
                 // time despite rounding.
                 if (!cancelled && _now < p.At - 1e-9) continue;
@@ -416,11 +416,11 @@ namespace HoldTheGate
                 {
                     // Min keeps an earlier ready time; with a base cooldown of 20, a stunned
                     // caster can cast again within 10 seconds.
-                    if (p.C.Alive) p.C.SkillReadyAt = Math.Min(p.C.SkillReadyAt, _now + BaseCooldown(p.C, p.Def) * 0.5);
-                    Emit(ArenaEventType.SkillCancelled, p.C, p.X, p.Z, kind: p.Def.Kind);
+                    if (p.Caster.Alive) p.Caster.SkillReadyAt = Math.Min(p.Caster.SkillReadyAt, _now + BaseCooldown(p.Caster, p.Def) * 0.5);
+                    Emit(ArenaEventType.SkillCancelled, p.Caster, p.X, p.Z, kind: p.Def.Kind);
                     if (p.Recast) _events[_events.Count - 1].IsRecast = true;
                 }
-                else Resolve(p.C, p.Def, p.X, p.Z, p.Anchor, p.Recast);
+                else Resolve(p.Caster, p.Def, p.X, p.Z, p.Anchor, p.Recast);
             }
         }
 
@@ -497,8 +497,8 @@ namespace HoldTheGate
             foreach (var f in _fighters)
             {
                 if (!f.Alive || f.Side != victims) continue;
-                double dxz2 = f.X - x, dzz2 = f.Z - z;
-                if (dxz2 * dxz2 + dzz2 * dzz2 > radius * radius) continue;
+                double dx = f.X - x, dz = f.Z - z;
+                if (dx * dx + dz * dz > radius * radius) continue;
                 // Strike damage is not scaled by DamageMul, unlike attacks and skills.
                 double got = Hurt(f, damage);
                 if (got > 0) Emit(ArenaEventType.Hit, f, f.X, f.Z, got, 0, kind);
@@ -593,7 +593,7 @@ namespace HoldTheGate
                 // Target = the nearest enemy within reach.
                 Fighter target = null; double tdist = Math.Max(s.Range, MinTargetRange);
                 foreach (var g in _fighters) if (g.Alive && g.Side != f.Side)
-                { double dd2 = Dist(f.X, f.Z, g.X, g.Z); if (dd2 <= tdist) { tdist = dd2; target = g; } }
+                { double d = Dist(f.X, f.Z, g.X, g.Z); if (d <= tdist) { tdist = d; target = g; } }
 
                 // With no enemy in reach, walk toward the enemy Citadel.
                 if (target != null)
@@ -692,18 +692,18 @@ namespace HoldTheGate
                 {
                     // Land only between geometric contact and the stop range.
                     double dx = a.X - a.GoalX, dz = a.Z - a.GoalZ;
-                    double damageDist = Math.Sqrt(dx * dx + dz * dz);
+                    double goalDist = Math.Sqrt(dx * dx + dz * dz);
                     double minReach = a.GoalContact;
                     // Only engaged fighters are capped at 95% of their stop range; marching
                     // fighters only keep contact distance.
                     double maxReach = a.Engaged ? a.GoalRange * 0.95 : double.MaxValue;
                     // Goal range 5 while engaged and distance 6 puts the fighter back at 4.75; a
                     // distance below contact is pushed out to contact.
-                    double finalDist = damageDist < minReach ? minReach
-                        : damageDist > maxReach ? maxReach : damageDist;
+                    double finalDist = goalDist < minReach ? minReach
+                        : goalDist > maxReach ? maxReach : goalDist;
                     // A fighter exactly on its goal point has no direction and is left in place.
-                    if (finalDist != damageDist && damageDist > 1e-9)
-                    { a.X = a.GoalX + dx / damageDist * finalDist; a.Z = a.GoalZ + dz / damageDist * finalDist; }
+                    if (finalDist != goalDist && goalDist > 1e-9)
+                    { a.X = a.GoalX + dx / goalDist * finalDist; a.Z = a.GoalZ + dz / goalDist * finalDist; }
                 }
                 // Every fighter is clamped to the field last, after all pushes.
                 Clamp(a);
@@ -766,7 +766,7 @@ namespace HoldTheGate
             foreach (var e in _fighters)
             {
                 if (!e.Alive || e.Side == c.Side) continue;            // never hit your own
-                double dxz = e.X - cx, dzz = e.Z - cz;
+                double dx = e.X - cx, dz = e.Z - cz;
                 double wt = Frac(c, def, r, cx, cz, ldx, ldz, anchor, e);
                 if (wt < 0) continue;
                 // With dmg 40, a target halfway out (wt 0.5) takes 30 and one on the edge takes
@@ -782,8 +782,8 @@ namespace HoldTheGate
                 if (def.Knockback > 0 && e.Alive)
                 {
                     // Other shapes push outward from the aim point.
-                    double ox = def.Shape == SkillShape.Cone ? e.X - c.X : dxz;   // a cone throws you away from the caster, not from the aim point
-                    double oz = def.Shape == SkillShape.Cone ? e.Z - c.Z : dzz;
+                    double ox = def.Shape == SkillShape.Cone ? e.X - c.X : dx;   // a cone throws you away from the caster, not from the aim point
+                    double oz = def.Shape == SkillShape.Cone ? e.Z - c.Z : dz;
                     double dist = Math.Sqrt(ox * ox + oz * oz);
                     // A target exactly on the origin point is pushed along the caster's forward X
                     // direction.
@@ -814,7 +814,7 @@ namespace HoldTheGate
         /// <summary>A wound-up skill waiting to land.</summary>
         sealed class Pending
         {
-            public Fighter C;
+            public Fighter Caster;
             public SkillDef Def;
             /// <summary>
             /// X and Z are the aim point fixed at wind-up; At is the absolute _now at which the
