@@ -23,7 +23,7 @@ namespace HoldTheGate
         readonly GiftMap _gifts;
         readonly FreeActions _free;
         readonly SideBook _sides = new SideBook();
-        readonly BelreLio.Kit.Core.Rng _rng;
+        readonly Rng _rng;
 
         enum QKind { Gift, Follow, Share }
         struct Queued { public QKind Kind; public string User; public Side Side; public int Level, Count; }
@@ -45,11 +45,11 @@ namespace HoldTheGate
         /// </summary>
         double _now;
 
-        public ArenaGame(MatchConfig mc, Roster r, GiftMap g, FreeConfig f, BelreLio.Kit.Core.Rng rng)
+        public ArenaGame(MatchConfig mc, Roster r, GiftMap g, FreeConfig f, Rng rng)
         {
             _mc = mc ?? new MatchConfig();
             _gifts = g ?? GiftMap.Default();
-            _rng = rng ?? new BelreLio.Kit.Core.Rng(1);
+            _rng = rng ?? new Rng(1);
             Match = new Match(_mc, r ?? Roster.Default(), _rng);
             _free = new FreeActions(Match, f);
         }
@@ -75,7 +75,7 @@ namespace HoldTheGate
             // that case the side stays None and is decided at spawn time.
             var dia = e.Diamonds > 0 ? e.Diamonds : e.TotalDiamonds;
             int level = row?.Level ?? TierTable.Default.TierOf(dia);
-            level = Math.Max(1, Math.Min(7, level));
+            level = Math.Max(1, Math.Min(Roster.Levels, level));
             // Only gifts whose row names a side register the sender on that side.
             if (user != null && side != Side.None) _sides.OnGift(user, side);
 
@@ -105,7 +105,7 @@ namespace HoldTheGate
         {
             if (side == Side.None) return;
             var q = new Queued { Kind = QKind.Gift, User = StreamerOwner, Side = side,
-                                 Level = Math.Max(1, Math.Min(7, level)),
+                                 Level = Math.Max(1, Math.Min(Roster.Levels, level)),
                                  Count = Math.Max(1, Math.Min(MaxCombo, count)) };
             if (Match.Phase != MatchPhase.Playing) _queue.Add(q);
             else Apply(q);

@@ -45,7 +45,7 @@ namespace HoldTheGate
             {
                 _routes = new GiftMap();
                 foreach (Side s in new[] { Side.Olympus, Side.Hades })
-                    for (int l = 1; l <= 7; l++)
+                    for (int l = 1; l <= Roster.Levels; l++)
                         _routes.Rows.Add(new GiftMap.Row { Gift = RouteName(s, l), Side = s, Level = l });
             }
             // The free-action config is the default here, since settings only reach MatchConfig.
@@ -90,7 +90,7 @@ namespace HoldTheGate
             // by repeats.
             int dia = src != null && src.Diamonds > 0 ? src.Diamonds : h.TotalDiamonds;
             int n = src != null ? Math.Max(1, src.RepeatCount) : 1;
-            var level = Math.Max(1, Math.Min(7, TierTable.Default.TierOf(dia)));
+            var level = Math.Max(1, Math.Min(Roster.Levels, TierTable.Default.TierOf(dia)));
             var side = SideOf(v, src);
             _hits[level] = (_hits.TryGetValue(level, out var c) ? c : 0) + n;
             var pseudo = As(LiveEventType.Gift, v, src);

@@ -45,7 +45,7 @@ namespace HoldTheGate
             c.LikesPerFavor = (int)Math.Round(Num(s, "likesPerFavor", c.LikesPerFavor, 1, 100000));
             c.FavorBuff = Num(s, "favorBuffPercent", c.FavorBuff * 100, 0, 500) / 100;
             c.FavorSeconds = Num(s, "favorSeconds", c.FavorSeconds, 0, 600);
-            c.FollowLevel = (int)Math.Round(Num(s, "followLevel", c.FollowLevel, 1, 7));
+            c.FollowLevel = (int)Math.Round(Num(s, "followLevel", c.FollowLevel, 1, Roster.Levels));
             c.ShareHeal = Num(s, "shareHealPercent", c.ShareHeal * 100, 0, 100) / 100;
             c.ShareShieldSeconds = Num(s, "shareShieldSeconds", c.ShareShieldSeconds, 0, 600);
             return c;

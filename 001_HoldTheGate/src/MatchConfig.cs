@@ -62,7 +62,7 @@ namespace HoldTheGate
             c.WrathStrikeDamage = Num(s, "wrathStrikeDamage", c.WrathStrikeDamage, 0, 5000);
             c.AutoSpawn = Bool(s, "autoSpawn", c.AutoSpawn);
             c.AutoSpawnSeconds = Num(s, "autoSpawnSeconds", c.AutoSpawnSeconds, 2, 120);
-            c.AutoSpawnLevel = Int(s, "autoSpawnLevel", c.AutoSpawnLevel, 1, 7);
+            c.AutoSpawnLevel = Int(s, "autoSpawnLevel", c.AutoSpawnLevel, 1, Roster.Levels);
             // These two keys differ from the field names: citadelHp and maxUnits.
             c.Arena.CitadelHp = Num(s, "citadelHp", c.Arena.CitadelHp, 1000, 200000);
             c.Arena.UnitCapPerSide = Int(s, "maxUnits", c.Arena.UnitCapPerSide, 10, 400);

@@ -39,7 +39,7 @@ namespace HoldTheGate
         {
             // Levels are clamped to 1..7 before indexing, so Of(Hades, 9) yields the level 7
             // definition with cooldown 30 and radius multiplier 1.7.
-            int l = level < 1 ? 1 : level > 7 ? 7 : level;
+            int l = level < 1 ? 1 : level > Roster.Levels ? Roster.Levels : level;
             bool h = s == Side.Hades;
             // Only Hades level 4 stuns, and its damage is scaled by PetrifyDamageFactor. Only
             // Hades level 6 has a damage-over-time duration. Level 5 knocks back on both sides.
