@@ -2,9 +2,6 @@
  * A plain mutable settings object; each new instance starts with these defaults, which callers may
  * overwrite.
  */
-using BelreLio.Kit.Core;
-using Newtonsoft.Json.Linq;
-
 namespace HoldTheGate
 {
     public sealed class ArenaConfig

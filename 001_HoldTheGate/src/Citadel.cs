@@ -1,9 +1,6 @@
 /*
  * Plain data shared by the arena: citadels, fighters and their stat blocks.
  */
-using System;
-using BelreLio.Kit.Core;
-
 namespace HoldTheGate
 {
     public sealed class Citadel

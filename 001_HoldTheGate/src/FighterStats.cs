@@ -1,6 +1,3 @@
-using System;
-using BelreLio.Kit.Core;
-
 namespace HoldTheGate
 {
     public sealed class FighterStats

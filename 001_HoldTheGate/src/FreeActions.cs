@@ -8,7 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using BelreLio.Kit.Core;
 
 namespace HoldTheGate
 {

@@ -2,7 +2,6 @@
  * Tracks which side each viewer is on, from gifts or from chat comments. A side set by a gift
  * takes precedence and lasts across rounds, while comment joins are cleared by ResetRound.
  */
-using System;
 using System.Collections.Generic;
 
 namespace HoldTheGate
