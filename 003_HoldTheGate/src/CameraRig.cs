@@ -20,7 +20,7 @@ using UnityEngine.UIElements;
 
 namespace HoldTheGate
 {
-    /// <summary>Камера, кадры, свободный полёт и слежение за бойцом.</summary>
+    /// <summary>The camera: framings, free flight and following a fighter.</summary>
     [RequireComponent(typeof(UnityEngine.Camera))]
     [DefaultExecutionOrder(-50)]
     public sealed class CameraRig : MonoBehaviour
@@ -48,10 +48,10 @@ namespace HoldTheGate
         public const float MaxZoom = 2.5f;
         public const float FocusSeconds = 3f;
         public const float DefaultOrbitSeconds = 40f;
-        public const float FreeSpeed = 14f;     // м/с при zoom = 1.
+        public const float FreeSpeed = 14f;     // m/s at zoom = 1.
         public const float FreeFastMul = 3f;
-        public const float FreeTurnSpeed = 70f; // °/с.
-        public const float FreeRiseSpeed = 40f; // °/с.
+        public const float FreeTurnSpeed = 70f; // °/s.
+        public const float FreeRiseSpeed = 40f; // °/s.
 
         /// <summary>
         /// Semi-axes in x and z of the ellipse that KeepInside and InsideColosseum test against.
@@ -136,7 +136,7 @@ namespace HoldTheGate
             "cam.free.turnleft", "cam.free.turnright", "cam.free.up", "cam.free.down", "cam.free.fast",
         };
 
-        /// <summary>W/S вперёд-назад, A/D влево-вправо, Q/E поворот, PgUp/PgDn вверх-вниз.</summary>
+        /// <summary>W/S forward and back, A/D left and right, Q/E turn, PgUp/PgDn up and down.</summary>
         public static readonly string[] FreeDefaults =
         {
             "w", "s", "a", "d", "q", "e", "pageup", "pagedown", "",
@@ -239,7 +239,7 @@ namespace HoldTheGate
         /// </summary>
         public static CameraRig Active { get; private set; }
 
-        // ───────────────────────── позы ─────────────────────────
+        // ───────────────────────── poses ─────────────────────────
 
         public struct Pose
         {
@@ -344,7 +344,7 @@ namespace HoldTheGate
             return new Pose { Pos = pos, Rot = rot, Fov = s.Fov };
         }
 
-        /// <summary>Ставит камеру в позу: позиция, поворот, поле, плоскости отсечки.</summary>
+        /// <summary>Puts the camera in a pose: position, rotation, field of view, clip planes.</summary>
         public static void Place(UnityEngine.Camera cam, Pose p)
         {
             // The clip planes are reset on every call, so nothing else needs to set them.
@@ -485,7 +485,7 @@ namespace HoldTheGate
         public static Vector3 ClampFollow(Vector3 p)
             => new Vector3(Mathf.Clamp(p.x, -30f, 30f), 0f, Mathf.Clamp(p.z, -10f, 14f));
 
-        // ───────────────────────── режимы ─────────────────────────
+        // ───────────────────────── modes ─────────────────────────
 
         public CamMode Mode
         {
@@ -504,7 +504,7 @@ namespace HoldTheGate
         /// </summary>
         public bool InCinematic => cineLeft > 0f;
         public float Zoom => zoom;
-        /// <summary>Точка взгляда свободного полёта — НЕ позиция камеры.</summary>
+        /// <summary>The look-at point of free flight, NOT the camera position.</summary>
         public Vector3 FreePivot => freePivot;
         public Vector3 FollowPivot => followAt;
         public float FollowDistance => followDist;
@@ -512,7 +512,7 @@ namespace HoldTheGate
         public Pose Current => pose;
         public bool InFree => mode == CamMode.Free;
 
-        /// <summary>Кнопка выбора вида <c>cam.*</c>. <c>false</c> — чужая кнопка, без изменения.</summary>
+        /// <summary>A view button <c>cam.*</c>. <c>false</c>: not a camera button, nothing changed.</summary>
         public bool Do(string id)
         {
             switch (id)
@@ -545,7 +545,7 @@ namespace HoldTheGate
                     EnterFree();
                     break;
                 case CamMode.Orbit:
-                    // Стартовый угол облёта — от ТЕКУЩЕЙ позиции камеры.
+                    // The orbit starts at the angle of the CURRENT camera position.
                     Vector3 p = pose.Pos;
                     // The heading points from the camera toward the vertical axis, so the orbit
                     // starts on the camera's side. Example: a camera at (0, y, -50) gives atan2(0,
@@ -568,7 +568,7 @@ namespace HoldTheGate
         private void Begin()
         {
             from = pose;
-            blend = placed ? 0f : 1f;               // до первого кадра — сразу
+            blend = placed ? 0f : 1f;               // before the first frame: at once
         }
 
         public void Cinematic(Vector3 at, float seconds, bool hero = false)
@@ -630,7 +630,7 @@ namespace HoldTheGate
         /// </summary>
         public void HandleEvents(IReadOnlyList<ArenaEvent> events) => OnGameEvents(events);
 
-        // ───────────────────────── свободный полёт ─────────────────────────
+        // ───────────────────────── free flight ─────────────────────────
 
         private void EnterFree()
         {
@@ -657,7 +657,7 @@ namespace HoldTheGate
         {
             followId = -1;
             unfollowPending = false;
-            if (mode == CamMode.Free && !InCinematic)           // позиция не меняется: свежее нажатие не сбрасывает кадр
+            if (mode == CamMode.Free && !InCinematic)           // the position stays: a fresh press does not reset the framing
                 return;
             keyUsed = false;
             HintStamp++;
@@ -691,7 +691,7 @@ namespace HoldTheGate
             zoom = Mathf.Clamp(zoom * Mathf.Pow(0.88f, steps), 0.3f, 2.5f);
         }
 
-        /// <summary>Сдвиг точки взгляда вдоль экрана — в плоскости пола.</summary>
+        /// <summary>Moves the look-at point along the screen, in the floor plane.</summary>
         public void PanBy(Vector2 pixels)
         {
             ToFree();
@@ -828,7 +828,7 @@ namespace HoldTheGate
         /// </summary>
         public int HintStamp { get; private set; }
 
-        // ───────────────────────── слежение ─────────────────────────
+        // ───────────────────────── following ─────────────────────────
 
         public int FollowedFighter => followId;
         private Arena ViewArena => FollowArena ?? (HtgGame.I != null && HtgGame.I.Match != null

@@ -11,15 +11,15 @@ using UnityEngine.UIElements;
 
 namespace HoldTheGate
 {
-    // 표시 폰트 단일 소스. HTG 전 HUD/화면 라벨 = 이 폰트에서 파생.
-    // 폰트는 Resources에서 로드한다. 부팅 폴백 = KitFonts.Main 첫 폴백 prepend.
+    // The one source of display fonts: every HUD and screen label of the game derives from these.
+    // Fonts load from Resources. Boot fallback: KitFonts.Main is prepended as the first fallback.
     public static class HtgFonts
     {
-        // Resources 로드 경로 (확장자 제외, "Resources/" 루트 기준).
-        public const string DisplayPath = "Game/Fonts/CormorantSC-Bold";              // display — Cormorant SC (화면 헤더)
-        public const string BodyPath = "Game/Fonts/EBGaramond";                        // classic body — UI 라벨 Latin/숫자
-        public const string DisplayAssetPath = "Game/Fonts/CormorantSC-Bold SDF";      // display — Cormorant SC (화면 헤더)
-        public const string BodyAssetPath = "Game/Fonts/EBGaramond SDF";               // classic body — UI 라벨 Latin/숫자
+        // Resources load paths (no extension, relative to the "Resources/" root).
+        public const string DisplayPath = "Game/Fonts/CormorantSC-Bold";              // display — Cormorant SC (screen headers)
+        public const string BodyPath = "Game/Fonts/EBGaramond";                        // classic body — UI labels, Latin and digits
+        public const string DisplayAssetPath = "Game/Fonts/CormorantSC-Bold SDF";      // display — Cormorant SC (screen headers)
+        public const string BodyAssetPath = "Game/Fonts/EBGaramond SDF";               // classic body — UI labels, Latin and digits
 
         /// <summary>
         /// Each read calls Resources.Load again, and gives null if nothing exists at the path.
@@ -27,16 +27,16 @@ namespace HoldTheGate
         public static Font Display => Resources.Load<Font>(DisplayPath);
         public static Font Body => Resources.Load<Font>(BodyPath);
 
-        /// <summary>display 폰트의 SDF FontAsset.</summary>
+        /// <summary>The SDF FontAsset of the display font.</summary>
         public static FontAsset DisplayAsset => Resources.Load<FontAsset>(DisplayAssetPath);
 
-        /// <summary>classic body 폰트의 SDF FontAsset.</summary>
+        /// <summary>The SDF FontAsset of the classic body font.</summary>
         public static FontAsset BodyAsset => Resources.Load<FontAsset>(BodyAssetPath);
 
         /// <summary>
-        /// KitFonts.Main을 KitFonts.TextSettings.fallbackFontAssets 첫 자리에 prepend.
-        /// 반복 호출 안전(중복 가드).
-        /// root가 있으면 UI Toolkit FontDefinition을 classic-body로 고정한다.
+        /// Prepends KitFonts.Main to KitFonts.TextSettings.fallbackFontAssets.
+        /// Safe to call repeatedly (duplicate guard).
+        /// With a root, pins its UI Toolkit FontDefinition to the classic body font.
         /// </summary>
         public static void Install(VisualElement root)
         {
@@ -57,12 +57,12 @@ namespace HoldTheGate
             root.style.unityFontDefinition = FontDefinition.FromSDFFont(bodyAsset);
         }
 
-        // 글리프 해상 검증: 코드포인트가 선택한 FontAsset 또는
-        // Kit fallback 중 하나에서 해상되는가.
+        // Glyph check: does the code point resolve in the chosen FontAsset or
+        // in one of the kit fallbacks?
         public static bool Resolves(int codePoint, bool display)
         {
             // Registering first means the fallback scan below includes KitFonts.Main.
-            Install(null); // 폴백 등록 보장
+            Install(null); // makes sure the fallback is registered
             var asset = display ? DisplayAsset : BodyAsset;
             if (asset != null &&
                 asset.HasCharacter((uint)codePoint, searchFallbacks: true, tryAddCharacter: true))
