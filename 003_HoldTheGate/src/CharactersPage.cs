@@ -41,7 +41,7 @@ namespace HoldTheGate
         private VisualElement _root;
         /// <summary>Preview buttons, kept so the refresh tick can grey them out
         /// without rebuilding the page.</summary>
-        private Button _preview0, _preview1;
+        private Button _previewOlympus, _previewHades;
         /// <summary>
         /// Kept so Dispose can unsubscribe the same delegate that Install added.
         /// </summary>
@@ -282,7 +282,7 @@ namespace HoldTheGate
             var cols = KitText.E("htg-cols", "chars-cols");
             // The roster is read once, for every field in this build.
             var roster = Stored();
-            _preview0 = _preview1 = null;
+            _previewOlympus = _previewHades = null;
             foreach (Side side in new[] { Side.Olympus, Side.Hades })
             {
                 var col = KitText.E("htg-col htg-col--" + (side == Side.Hades ? "hades" : "olympus"),
@@ -346,7 +346,7 @@ namespace HoldTheGate
                 preview.AddToClassList("kit-btn--small");
                 col.Add(preview);
                 // Stored so RefreshPreview can enable or disable the buttons between rebuilds.
-                if (side == Side.Olympus) _preview0 = preview; else _preview1 = preview;
+                if (side == Side.Olympus) _previewOlympus = preview; else _previewHades = preview;
 
                 cols.Add(col);
             }
@@ -372,7 +372,7 @@ namespace HoldTheGate
         {
             // Read once so both buttons get the same state and tooltip.
             bool can = CanPreview;
-            foreach (var b in new[] { _preview0, _preview1 })
+            foreach (var b in new[] { _previewOlympus, _previewHades })
             {
                 if (b == null) continue;
                 b.SetEnabled(can);

@@ -237,7 +237,7 @@ namespace HoldTheGate
             /// <summary>
             /// Points last written; -1 forces the first write.
             /// </summary>
-            public long Pts_ = -1;
+            public long ShownPts = -1;
         }
 
         HtgGame _game;
@@ -743,7 +743,7 @@ namespace HoldTheGate
                 {
                     // A null user forces the row's name and avatar to be redrawn.
                     r.User = null;
-                    r.Pts_ = -1;
+                    r.ShownPts = -1;
                 }
             }
 
@@ -1256,9 +1256,9 @@ namespace HoldTheGate
                         br.Avatar.Set(v, _host.Avatars);
                     }
 
-                    if (br.Pts_ != pts)
+                    if (br.ShownPts != pts)
                     {
-                        br.Pts_ = pts;
+                        br.ShownPts = pts;
                         // Example: 12345 points show as 12,345 under the invariant culture.
                         br.Pts.text = pts.ToString("N0", CultureInfo.InvariantCulture);
                     }
