@@ -4,9 +4,7 @@
  * against the filter for that trigger. Each row that passes adds one ActionHit, in row order,
  * carrying the row's amount, the gift's total diamonds and the event itself.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BelreLio.Kit.Core
 {

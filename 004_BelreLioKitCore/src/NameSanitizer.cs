@@ -3,7 +3,6 @@
  * uniqueId, then falls back to "?". The result is capped at max text elements, with an ellipsis
  * added when text was cut.
  */
-using System;
 using System.Globalization;
 using System.Text;
 

@@ -2,8 +2,6 @@
  * Xorshift generator with shifts 13, 17 and 5 over 32-bit state. A zero seed is replaced by a
  * nonzero constant, because zero state would produce zeros forever.
  */
-using System;
-
 namespace BelreLio.Kit.Core
 {
     /// <summary>Seeded xorshift — the simulator uses one for reproducible batches.</summary>
