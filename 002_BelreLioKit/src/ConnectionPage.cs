@@ -5,7 +5,6 @@
  * Build has run. The buttons reconnect, forget the credential and reopen the connect screen, or
  * open the screen's advanced view, using the host, panel and screen given to Install.
  */
-using System;
 using BelreLio.Kit.Core;
 using UnityEngine.UIElements;
 

@@ -4,7 +4,6 @@
  * Shake, Kick and Orbit return early while ShakeEnabled is false. Busy and StopAll read the runner
  * without creating it, so before any effect is requested they report idle and do nothing.
  */
-using System;
 using UnityEngine;
 
 namespace BelreLio.Kit

@@ -9,7 +9,6 @@
  * overlay element.
  */
 using System.Collections.Generic;
-using BelreLio.Kit.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;

@@ -8,7 +8,6 @@
  * texture Unity has destroyed. Shaders are looked up by name, and a missing one is logged rather
  * than thrown.
  */
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;

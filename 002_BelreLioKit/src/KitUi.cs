@@ -1,4 +1,3 @@
-using BelreLio.Kit.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
