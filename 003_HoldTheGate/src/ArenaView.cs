@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BelreLio.Kit;
-using BelreLio.Kit.Core;
 using Unity.Profiling;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BelreLio.Kit;
-using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace HoldTheGate

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BelreLio.Kit;
 using BelreLio.Kit.Core;
-using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace HoldTheGate

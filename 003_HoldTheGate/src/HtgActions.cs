@@ -6,7 +6,6 @@
  * needs two presses within ResetWindow, timed by Clock.
  */
 using BelreLio.Kit;
-using BelreLio.Kit.Core;
 using UnityEngine;
 
 namespace HoldTheGate

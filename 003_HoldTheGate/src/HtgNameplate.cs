@@ -6,7 +6,6 @@
  * box.
  */
 using BelreLio.Kit;
-using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace HoldTheGate

@@ -11,7 +11,6 @@ using BelreLio.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using static HoldTheGate.QualitySteps;
 
 namespace HoldTheGate
 {

@@ -7,7 +7,6 @@
 using BelreLio.Kit;
 using BelreLio.Kit.Core;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace HoldTheGate
 {

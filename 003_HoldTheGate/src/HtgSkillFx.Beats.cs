@@ -7,11 +7,8 @@
  * drives the effect's light and sends due cues to Run for emission. End releases what an effect
  * holds: its budget slot, its light count, its wind-up entry and its cloned meshes.
  */
-using System;
 using System.Collections.Generic;
-using Unity.Profiling;
 using UnityEngine;
-using UnityEngine.UIElements;
 using BelreLio.Kit;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;

@@ -8,13 +8,9 @@
  * palette uses plain colours mostly for particles and lights, V colours for alpha pieces and G
  * colours for glow pieces.
  */
-using System;
 using System.Collections.Generic;
 using BelreLio.Kit;
-using BelreLio.Kit.Core;
-using Unity.Profiling;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Random = UnityEngine.Random;
 
 namespace HoldTheGate

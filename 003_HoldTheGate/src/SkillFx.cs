@@ -9,13 +9,11 @@
  * Viewer-name callouts and the skill title accompany level 5+ casts, and ClearAll or RoundEnded
  * reset all of this shared state.
  */
-using System;
 using System.Collections.Generic;
 using BelreLio.Kit;
 using BelreLio.Kit.Core;
 using Unity.Profiling;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
