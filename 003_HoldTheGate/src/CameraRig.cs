@@ -706,7 +706,7 @@ namespace HoldTheGate
         /// </summary>
         private static Vector3 ClampField(Vector3 p)
         {
-            float u = Sq(p.x / 40f) + Sq(p.z / 26f);
+            float u = Sq(p.x / HtgEnvironment.FieldX) + Sq(p.z / HtgEnvironment.FieldZ);
             if (u > 1f) { float k = 1f / Mathf.Sqrt(u); p.x *= k; p.z *= k; }
             p.y = 0f;
             return p;
@@ -754,8 +754,8 @@ namespace HoldTheGate
                     b = citadel[s];
                 else
                 {
-                    float x = s == 1 ? -34f : 34f;
-                    b = new Bounds(new Vector3(x, 8f, 0f), new Vector3(14f, 16f, 20f));
+                    float x = s == 1 ? -HtgEnvironment.CitadelX : HtgEnvironment.CitadelX;
+                    b = new Bounds(new Vector3(x, 8f, 0f), HtgEnvironment.CitadelSize);
                 }
                 Vector3 lo = b.min - new Vector3(CitadelMargin, 0f, CitadelMargin);
                 Vector3 hi = b.max + new Vector3(CitadelMargin, 0f, CitadelMargin);
