@@ -86,7 +86,7 @@ namespace HoldTheGate
             name = (name ?? "").Trim();
             if (name.Length == 0 || side == Side.None) return false;
             // Level is clamped to 1..7, so 0 is stored as 1.
-            level = Math.Max(1, Math.Min(7, level));
+            level = Math.Max(1, Math.Min(Roster.Levels, level));
             var rows = Rows();
             // Compares trimmed names and ignores case. So " rose" replaces an existing "Rose" row
             // at the same position, with the new spelling "rose".
@@ -133,7 +133,7 @@ namespace HoldTheGate
         {
             var rows = Rows();
             if (index < 0 || index >= rows.Count) return;
-            rows[index].Level = Math.Max(1, Math.Min(7, level));
+            rows[index].Level = Math.Max(1, Math.Min(Roster.Levels, level));
             Commit(rows);
         }
 
@@ -228,7 +228,7 @@ namespace HoldTheGate
             b.tooltip = _h.T("page.gifts.levelTip");
             // cur % 7 + 1 cycles through 1 to 7 and wraps: 3 becomes 4, and 7 becomes 1. The text
             // updates before set runs.
-            b.clicked += () => { cur = cur % 7 + 1; b.text = "L" + cur; set(cur); };
+            b.clicked += () => { cur = cur % Roster.Levels + 1; b.text = "L" + cur; set(cur); };
             return b;
         }
 

@@ -66,7 +66,7 @@ namespace HoldTheGate
         {
             var b = h.Bindings;
             // Levels 1 to 7: the digit alone for Olympus, shift and the digit for Hades.
-            for (int i = 1; i <= 7; i++)
+            for (int i = 1; i <= Roster.Levels; i++)
             {
                 b.Register(Spawn(Side.Olympus, i), $"act.spawn.olympus.{i}", i.ToString());
                 b.Register(Spawn(Side.Hades, i), $"act.spawn.hades.{i}", "shift+" + i);

@@ -95,7 +95,7 @@ namespace HoldTheGate
       // table, under full quality. An unknown kind falls back to the kind in the skill table for
       // that side and level.
       if (e.Side == Side.None) return null;
-      int level = Mathf.Clamp(e.Level, 1, 7);
+      int level = Mathf.Clamp(e.Level, 1, Roster.Levels);
       if (level < 5) return null;
       if (e.IsRecast && RecastQuality() < FullQuality) return null;
       string kind = IsKind(e.Kind) ? e.Kind : Skills.Of(e.Side, level).Kind;
@@ -177,7 +177,7 @@ namespace HoldTheGate
     private void ShowTitle(ArenaEvent e)
     {
       var hud = HtgHud.Current;
-      if (hud != null) hud.ShowSkillTitle(e.Side, Mathf.Clamp(e.Level, 1, 7),
+      if (hud != null) hud.ShowSkillTitle(e.Side, Mathf.Clamp(e.Level, 1, Roster.Levels),
         IsKind(e.Kind) ? e.Kind : Skills.Of(e.Side, e.Level).Kind);
     }
 
@@ -259,7 +259,7 @@ namespace HoldTheGate
       // Lite mode starts when the game budget is at least half full, 12 of 24 active. A level 5+
       // recast goes through AdmitRecast; anything else through Admit with its level as tier.
       if (e.Side == Side.None) return null;
-      int level = Mathf.Clamp(e.Level, 1, 7);
+      int level = Mathf.Clamp(e.Level, 1, Roster.Levels);
       var skill = Skills.Of(e.Side, level);
       string kind = e.Kind;
       if (!IsKind(kind)) kind = skill.Kind;

@@ -375,13 +375,13 @@ namespace HoldTheGate
         public Role FighterRole(Side side, int level)
         {
             // Clamping here also keeps the array index inside 1..7.
-            level = Mathf.Clamp(level, 1, 7);
+            level = Mathf.Clamp(level, 1, Roster.Levels);
             return (side == Side.Hades ? HadesFighters : OlympusFighters)[level];
         }
 
         public GameObject Fighter(Side side, int level)
         {
-            level = Mathf.Clamp(level, 1, 7);
+            level = Mathf.Clamp(level, 1, Roster.Levels);
             Role role = FighterRole(side, level);
             // Olympus fighters use the keys "o1".."o7" and Hades fighters use "h1".."h7".
             GameObject fighter = Proto((side == Side.Hades ? "h" : "o") + level, role);
