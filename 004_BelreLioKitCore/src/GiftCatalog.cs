@@ -26,13 +26,13 @@ namespace BelreLio.Kit.Core
         /// <summary>
         /// Empty until assigned: Count is 0, Search returns nothing and Find returns null.
         /// </summary>
-        public static GiftCatalog Default { get; set; } = new GiftCatalog(new List<GiftInfo>(), new Dictionary<string, int>());
+        public static GiftCatalog Default { get; set; } = new GiftCatalog(new List<GiftInfo>());
         public const int GlobalRegions = 90;   // at least 90 regions
 
         private readonly List<GiftInfo> _all;
         private readonly Dictionary<string, GiftInfo> _byName;
 
-        private GiftCatalog(List<GiftInfo> all, Dictionary<string, int> a)
+        private GiftCatalog(List<GiftInfo> all)
         {
             _all = all;
             // Case-insensitive keys, so Find ignores case the same way Load's dedup does.
@@ -86,7 +86,7 @@ namespace BelreLio.Kit.Core
                 .OrderByDescending(g => g.Global)
                 .ThenBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            return new GiftCatalog(all, null);
+            return new GiftCatalog(all);
         }
 
         // Substring, case-insensitive. Global gifts come first, then names that

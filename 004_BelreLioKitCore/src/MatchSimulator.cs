@@ -52,10 +52,10 @@ namespace BelreLio.Kit.Core
                 var book = new TeamBook(2, null, rng);
                 var crowd = new VirtualViewers(rng, p, audience);
                 double t = 0;
-                bool overtime = true;
+                bool running = true;
                 // The epsilon stops rounding in the summed dt from adding a step past the limit.
                 // At dt 1/30 and 3600 seconds the loop runs about 108000 steps.
-                while (overtime && t < maxSeconds - 1e-9)
+                while (running && t < maxSeconds - 1e-9)
                 {
                     t += dt;
                     foreach (LiveEvent e in crowd.Tick(dt))
@@ -73,12 +73,12 @@ namespace BelreLio.Kit.Core
                         // goes to OnFree.
                         if (e.Type != LiveEventType.Gift) rules.OnFree(e, v);
                     }
-                    overtime = rules.Step(dt);
+                    running = rules.Step(dt);
                 }
                 MatchSummary s = rules.Summary() ?? new MatchSummary();
                 s.Duration = t;
                 // True when time ran out while Step still wanted to continue.
-                s.TimedOut = overtime;
+                s.TimedOut = running;
                 summaries.Add(s);
             }
             return summaries;

@@ -126,16 +126,16 @@ namespace BelreLio.Kit.Core
             double u = _rng.NextDouble();
             int tier = 7;
             for (int i = 0; i < 7; i++) if (u < _tierCdf[i]) { tier = i + 1; break; }
-            int count = Math.Min(7, _tiers.Count);
+            int tierCount = Math.Min(7, _tiers.Count);
             // The 1-based tier is clamped to the table size, so a three-tier table turns every
             // higher draw into tier 3.
-            tier = Math.Min(tier, count); // the table may have fewer tiers than the full catalogue
+            tier = Math.Min(tier, tierCount); // the table may have fewer tiers than the full catalogue
             e.GiftName = GiftNames[tier - 1];
             e.Diamonds = _tiers.MinOf(tier);
             // Only tier-1 gifts repeat, and only when a second tier exists. The repeat is 1 to 4,
             // capped so repeat × cost stays below the tier-2 minimum. For example, costs 1 and 5
             // allow up to 4, while costs 1 and 3 allow at most 2.
-            e.RepeatCount = tier == 1 && count > 1 ? Math.Max(1, Math.Min(_rng.Range(1, 5), (_tiers.MinOf(2) - 1) / Math.Max(1, e.Diamonds))) : 1;
+            e.RepeatCount = tier == 1 && tierCount > 1 ? Math.Max(1, Math.Min(_rng.Range(1, 5), (_tiers.MinOf(2) - 1) / Math.Max(1, e.Diamonds))) : 1;
         }
 
         private LiveEvent Make(int bot, LiveEventType type, Action<LiveEvent> fill)
