@@ -74,7 +74,7 @@ public static class PlayGate
         /// <summary>
         /// Run reads this field and clamps it to 0–1 before comparing.
         /// </summary>
-        public double MaxNoLeadChange = 0.15; // fraction of Normal matches allowed to have had none
+        public double MaxNoLeadChange = PlayGate.MaxNoLeadChange; // fraction of Normal matches allowed to have had none
         public IReadOnlyDictionary<string, object>? Settings;
         public GameConfig? Config; // null = {MinDiamonds=1, ActionId="gift"}, see DefaultConfig
     }
