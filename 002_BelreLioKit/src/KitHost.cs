@@ -168,10 +168,10 @@ namespace BelreLio.Kit
         /// </summary>
         CancellationTokenSource _cts;
         bool _inited;
+        bool _settingsDirty;
         /// <summary>
         /// Set when a join-keyword setting changes and consumed by NewMatch.
         /// </summary>
-        bool _settingsDirty;
         bool _teamsDirty;
         /// <summary>
         /// Together with _settingsDirty this forms a debounce: each change moves the deadline to
@@ -502,7 +502,7 @@ namespace BelreLio.Kit
                 Client.Event += e => MainThread.Run(() => Route(e));
                 Client.Profile += p => MainThread.Run(() => Router.ApplyProfile(p));
                 Client.Config += c => MainThread.Run(() => { Router.Config = c; Safe(() => OnConfig?.Invoke(c)); });
-                Client.Log += m => UnityEngine.Debug.Log("[BelreLioKit] " + m);
+                Client.Log += m => Debug.Log("[BelreLioKit] " + m);
                 // Only the masked form of the key goes to the log.
                 Debug.Log($"[BelreLioKit] connecting game '{gameId}' with key {BelreLioClient.Mask(_key)}");
                 _cts = new CancellationTokenSource();
@@ -592,7 +592,7 @@ namespace BelreLio.Kit
             {
                 if (f == null) continue;
                 try { tables[f.name] = Strings.ParseTable(f.text); }
-                catch (Exception ex) { UnityEngine.Debug.LogError($"[BelreLioKit] language file {f.name}: {ex.Message}"); }
+                catch (Exception ex) { Debug.LogError($"[BelreLioKit] language file {f.name}: {ex.Message}"); }
             }
             // A kit game owns its own files: Resources/<gameLangPath>/<lang>.json, merged over the kit's.
             var own = gameLangs is { Length: > 0 } ? gameLangs
@@ -608,7 +608,7 @@ namespace BelreLio.Kit
                     if (!tables.TryGetValue(f.name, out var into)) tables[f.name] = into = new Dictionary<string, string>();
                     foreach (var kv in Strings.ParseTable(f.text)) into[kv.Key] = kv.Value;
                 }
-                catch (Exception ex) { UnityEngine.Debug.LogError($"[BelreLioKit] game language file {f.name}: {ex.Message}"); }
+                catch (Exception ex) { Debug.LogError($"[BelreLioKit] game language file {f.name}: {ex.Message}"); }
             }
             return tables;
         }
