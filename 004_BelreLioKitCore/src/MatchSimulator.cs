@@ -43,7 +43,7 @@ namespace BelreLio.Kit.Core
                 // The seed is mixed with the match index in wrapping uint arithmetic, so the same
                 // seed and index replay the same match. For example, seed 0 and match 0 give seed
                 // 1.
-                var rng = new Rng((uint)(seed * 2654435761u + (uint)(m * 7919) + 1));
+                var rng = new Rng(seed * 2654435761u + (uint)(m * 7919) + 1);
                 IMatchRules rules = make();
                 rules.Reset(rng, settings);
                 var reg = new ViewerRegistry();
