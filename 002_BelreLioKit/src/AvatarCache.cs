@@ -163,7 +163,7 @@ namespace BelreLio.Kit
             // 360.
             uint h = 2166136261;
             foreach (char c in ini) unchecked { h = (h ^ c) * 16777619; }
-            Color fill = Color.HSVToRGB((float)(h % 360) / 360f, .55f, .85f);
+            Color fill = Color.HSVToRGB((h % 360) / 360f, .55f, .85f);
 
             var tex = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = "avatar-" + ini };
             var px = new Color32[Size * Size];

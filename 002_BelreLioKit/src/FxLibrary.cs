@@ -282,7 +282,7 @@ namespace BelreLio.Kit
 
         static void Glow(Transform t, Color c, float size, float life, float delay = 0f)
         {
-            var p = PS(t, "Glow", KitMaterials.Tex.Dot, 0.05f + delay, 1, out var r);
+            var p = PS(t, "Glow", KitMaterials.Tex.Dot, 0.05f + delay, 1, out _);
             var m = p.main;
             m.startLifetime = life;
             m.startSpeed = 0f;
@@ -401,7 +401,7 @@ namespace BelreLio.Kit
 
         static void Vortex(Transform t, Color c, int n, float radius)
         {
-            var p = PS(t, "Vortex", KitMaterials.Tex.Dot, 1.2f, n, out var r);
+            var p = PS(t, "Vortex", KitMaterials.Tex.Dot, 1.2f, n, out _);
             var m = p.main;
             m.startLifetime = new ParticleSystem.MinMaxCurve(1.2f, 1.8f);
             m.startSpeed = 0f;

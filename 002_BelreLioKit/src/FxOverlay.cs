@@ -31,7 +31,7 @@ namespace BelreLio.Kit
                 if (_layer != null && _owner != null) return _layer;
                 _layer = null;
 
-                VisualElement root = null;
+                VisualElement root;
                 if (KitUi.I != null && KitUi.I.Root != null)
                 {
                     root = KitUi.I.Root;

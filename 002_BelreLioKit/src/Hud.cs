@@ -523,7 +523,7 @@ namespace BelreLio.Kit
                 ((Label)r[1]).text = KitText.NoUrl($"{i + 1}. {vote.Options[i]}");
                 ((Label)r[2]).text = vote.Tally[i].ToString();
             }
-            ((TextElement)_voteTitle).text = $"{_h.T("hud.vote")} · {Mathf.CeilToInt((float)vote.SecondsLeft)}s";
+            _voteTitle.text = $"{_h.T("hud.vote")} · {Mathf.CeilToInt((float)vote.SecondsLeft)}s";
         }
 
         /// <summary>Whether the round summary is showing now.</summary>
