@@ -672,7 +672,7 @@ namespace HoldTheGate
                     _ui.Hud.GiftToast = null;
                 }
 
-                if (_ui.Hud.SummaryWinner == (Func<RoundSummary, string>)SummaryWinner)
+                if (_ui.Hud.SummaryWinner == SummaryWinner)
                 {
                     _ui.Hud.SummaryWinner = null;
                 }
@@ -1554,7 +1554,7 @@ namespace HoldTheGate
             float w = _ui != null && _ui.Root.layout.width > 10f ? _ui.Root.layout.width : (portrait ? 675f : 1920f);
             float cap = w * (portrait ? 0.92f : 0.6f) - 8f;
             SkillTitle.style.fontSize = max;
-            var sz = (SkillTitle as TextElement).MeasureTextSize(SkillTitle.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined);
+            var sz = SkillTitle.MeasureTextSize(SkillTitle.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined);
             float size = max;
             // Example: landscape at 1920 wide gives a cap of 1144, so text measuring 1200 at 40 px
             // shrinks to 40 × 1144 / 1200 × 0.97 ≈ 37 px. Never below 10 px.
@@ -1573,7 +1573,7 @@ namespace HoldTheGate
                 // width-fitted size.
                 float room = h * (portrait ? 0.262f : 0.215f) - TopBar.worldBound.yMax - 4f;
                 SkillTitle.style.fontSize = size;
-                float th = (SkillTitle as TextElement).MeasureTextSize(SkillTitle.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).y + 6f;
+                float th = SkillTitle.MeasureTextSize(SkillTitle.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).y + 6f;
                 // Shrinks only when there is more than 10 px of room; otherwise the width-fitted
                 // size stands.
                 if (room > 10f && th > room)

@@ -329,7 +329,7 @@ namespace HoldTheGate
         : skill.Shape == SkillShape.Cone ? from + dir * (1.5f * radius) : centre;
       // first decides whether level 5 and 6 may take the camera; a wind-up that already did so
       // leaves it alone.
-      Feel(level, focus, colour, caster ? casterGo.transform.position : (Vector3?)null, e.IsRecast, first);
+      Feel(level, focus, colour, caster ? casterGo.transform.position : null, e.IsRecast, first);
       // Only first-time, non-recast level 5+ casts raise the title here; the others were titled by
       // their wind-up.
       if (!e.IsRecast && level >= 5 && first) { ShowTitle(e); NameCallout(e); }
