@@ -138,7 +138,7 @@ namespace HoldTheGate
             // Leads within 0.005 leave the leader unchanged. A comeback is flagged when the leader
             // flips after 30 s of play, for example when Olympus was ahead and Hades takes the
             // lead at t = 45.
-            var leading = lead > 0.005 ? Side.Olympus : lead < -0.005 ? Side.Hades : Side.None;
+            var leading = lead > Match.DrawEpsilon ? Side.Olympus : lead < -Match.DrawEpsilon ? Side.Hades : Side.None;
             if (leading != Side.None) { if (_leader != Side.None && leading != _leader && _t >= ComebackAfter) _comeback = true; _leader = leading; }
             return ch;
         }
