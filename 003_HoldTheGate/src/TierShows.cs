@@ -121,7 +121,7 @@ namespace HoldTheGate
             public Vector3 World;
             public float Age;
             public bool Skill;
-            public float Life = 0.8f;
+            public float Life = NumberSeconds;
             public float Rise = 50f;
         }
 
