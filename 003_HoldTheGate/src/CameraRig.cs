@@ -160,7 +160,7 @@ namespace HoldTheGate
         /// directly.
         /// </summary>
         private float blend = 1f;
-        private float blendSeconds = 0.6f;
+        private float blendSeconds = BlendSeconds;
         /// <summary>
         /// Orbit heading in degrees, kept in [0, 360) by Tick.
         /// </summary>
@@ -688,7 +688,7 @@ namespace HoldTheGate
         public void ZoomBy(float steps)
         {
             ToFree();
-            zoom = Mathf.Clamp(zoom * Mathf.Pow(0.88f, steps), 0.3f, 2.5f);
+            zoom = Mathf.Clamp(zoom * Mathf.Pow(0.88f, steps), MinZoom, MaxZoom);
         }
 
         /// <summary>Moves the look-at point along the screen, in the floor plane.</summary>

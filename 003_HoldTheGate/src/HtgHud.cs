@@ -552,7 +552,7 @@ namespace HoldTheGate
             u.Board.Add(u.BoardRows);
             // Five rows, the landscape maximum; only the first gets the htg-brow--1 class. The
             // rank text is fixed here and never rewritten.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < BoardRowsWide; i++)
             {
                 var br = new BoardRow { El = KitText.E("htg-brow" + (i == 0 ? " htg-brow--1" : "")) };
                 br.Rank = KitText.L((i + 1).ToString(CultureInfo.InvariantCulture), "htg-brow__rank");
